@@ -1,0 +1,19 @@
+/*
+ * Carries what the snip window hands back: the captured image, its screen rectangle and the chosen
+ * action.
+ */
+using System;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls.Primitives;
+using Microsoft.Win32;
+
+namespace GuluPet.UI;
+
+/// <summary>截图窗口返回的结果。</summary>
+public class SnipResult
+{
+    public System.Windows.Media.Imaging.BitmapSource? Image;
+    public Int32Rect Rect;
+    public SnipAction Action;
+}
