@@ -798,16 +798,16 @@ namespace GuluPet
 
         // ---------------- 行为控制 ----------------
 
-        public void PlayState(string state, bool interrupt = false)
+        public void PlayState(string state, bool force = false)
         {
             // Without a skin only the name is recorded.
             if (_skin == null) { _state = state; return; }
             // States the skin does not define become idle.
             if (!_skin.States.ContainsKey(state) && state != "idle") state = "idle";
 
-            // Without interrupt, asking for the current state does nothing, so repeated requests
+            // Without force, asking for the current state does nothing, so repeated requests
             // do not restart its frames.
-            if (!interrupt && _state == state) return;
+            if (!force && _state == state) return;
             _state = state;
             _anim.Play(state, true);
             _lastFrameFile = null;

@@ -12,7 +12,8 @@ namespace GuluPet.Core
     {
         Once,
         Daily,
-        Weekdays
+        Weekdays,
+        Weekly
     }
 
     public class Alarm

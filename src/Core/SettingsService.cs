@@ -50,13 +50,13 @@ namespace GuluPet.Core
 
         public void Save() => Json.Save(AppPaths.SettingsFile, _current);
 
-        public void Update(Action<AppSettings> mutate, bool notify = true, bool persist = true)
+        public void Update(Action<AppSettings> mutate, bool renotify = true, bool persist = true)
         {
             // The file is written before listeners run, so handlers see the saved state. Passing
-            // notify=false, or calling during a Load, skips both notifications.
+            // renotify=false, or calling during a Load, skips both notifications.
             mutate?.Invoke(_current);
             if (persist) Save();
-            if (notify && !_loading)
+            if (renotify && !_loading)
             {
                 Changed?.Invoke();
                 Bus.RaiseSettingsChanged();

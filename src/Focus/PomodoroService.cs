@@ -16,6 +16,8 @@ using GuluPet.Interop;
 
 namespace GuluPet.Focus
 {
+    public enum PomodoroPhase { Idle, Focus, ShortBreak, LongBreak }
+
     /// <summary>番茄钟：专注 → 休息 → 循环。</summary>
     public class PomodoroService
     {
@@ -648,7 +650,7 @@ namespace GuluPet.Focus
             {
                 // Pet errors are logged and swallowed so a pet failure never interrupts a phase
                 // change.
-                pet.PlayState(state, loop: true);
+                pet.PlayState(state, force: true);
             }
             catch (Exception ex)
             {

@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using GuluPet.Core;
+using WinMsg = GuluPet.Interop.NativeMethods;
 
 namespace GuluPet.Interop;
 

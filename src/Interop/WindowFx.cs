@@ -13,6 +13,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Interop;
 using GuluPet.Core;
+using WinMsg = GuluPet.Interop.NativeMethods;
 
 namespace GuluPet.Interop;
 

@@ -235,7 +235,7 @@ namespace GuluPet.Reminder
             return missed;
         }
 
-        public void AckMissed(Alarm a, bool ignoreOnly)
+        public void AckMissed(Alarm a, bool reschedule)
         {
             if (a == null) return;
             var last = MostRecentOccurrence(a, DateTime.Now);
@@ -244,7 +244,7 @@ namespace GuluPet.Reminder
             if (last.HasValue) a.LastMissedNotifiedLocal = last.Value;
             // Handling a one-time alarm, rather than just ignoring it, disables it because it has
             // no future occurrence.
-            if (!ignoreOnly && a.Kind == AlarmKind.Once) a.Enabled = false;
+            if (!reschedule && a.Kind == AlarmKind.Once) a.Enabled = false;
             _pendingMissed.RemoveAll(x => x.Id == a.Id);
             Save();
         }

@@ -24,6 +24,8 @@ using GuluPet.Interop;
 
 namespace GuluPet.UI
 {
+    public enum SnipTool { Select, Rect, Arrow, Text, Mosaic, Number }
+
     /// <summary>
     /// 截图浮层：冻结当前屏幕，框选区域并做标注，紧凑浮动工具条。
     /// 一排按钮：选区 / 矩形 / 箭头 / 文字 / 马赛克 / 序号 ｜ 撤销 / 重做

@@ -10,6 +10,8 @@ using Microsoft.Win32;
 
 namespace GuluPet.UI;
 
+public enum SnipAction { Cancel, Copy, Save, Pin, Gif, Scroll }
+
 /// <summary>截图窗口返回的结果。</summary>
 public class SnipResult
 {
