@@ -88,8 +88,9 @@ namespace GuluPet.Files
             }
             catch { }
 
-            // Each pair is {from, to}. The catch block walks the list backwards to undo the moves.
-            var moved = new List<string[]>(); // 记录搬走了啥，失败时回滚
+            // Each record is {entry, from, to}. The catch block walks the list backwards to undo the
+            // moves and give each entry back its old stored name.
+            var moved = new List<(StashEntry e, string from, string to)>(); // 记录搬走了啥，失败时回滚
             try
             {
                 Directory.CreateDirectory(newDir);
@@ -114,7 +115,7 @@ namespace GuluPet.Files
                     // Only real moves are recorded, so rollback never touches an item that stayed
                     // where it was.
                     if (!string.Equals(to, from, StringComparison.OrdinalIgnoreCase))
-                    { if (isDir) Directory.Move(from, to); else File.Move(from, to); moved.Add(new[] { from, to }); }
+                    { if (isDir) Directory.Move(from, to); else File.Move(from, to); moved.Add((e, from, to)); e.StoredName = Path.GetFileName(to); }
                 }
                 // 搬完了再切路径、重写索引
                 if (moved.Count > 0)
@@ -136,9 +137,10 @@ namespace GuluPet.Files
                 {
                     try
                     {
-                        var from = moved[k][0]; var to = moved[k][1];
+                        var (e, from, to) = moved[k];
                         if (Directory.Exists(to) && !Directory.Exists(from)) Directory.Move(to, from);
                         else if (File.Exists(to) && !File.Exists(from)) File.Move(to, from);
+                        e.StoredName = Path.GetFileName(from);
                     }
                     catch { }
                 }
