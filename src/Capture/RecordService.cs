@@ -121,6 +121,8 @@ namespace GuluPet.Capture
                 _stitcher.Append(first);
 
                 ShowHud("滚动截图", "在目标窗口里滚动鼠标滚轮；滚到底后按回车完成，Esc 取消");
+                _hud.Done += FinishScroll;
+                _hud.Cancelled += CancelScroll;
 
                 InstallHook();
                 _hook.Wheel += OnScrollWheel;
@@ -281,6 +283,8 @@ namespace GuluPet.Capture
                 _gifStart = DateTime.Now;
 
                 ShowHud("GIF 录制 · 0.0s", "最长 " + GifMaxSeconds + " 秒；按回车或点「完成」结束，Esc 取消");
+                _hud.Done += FinishGif;
+                _hud.Cancelled += CancelGif;
                 InstallHook();
                 _hook.KeyDown += OnGifKey;
 

@@ -137,7 +137,7 @@ namespace GuluPet.UI
             bool any = false;
             // Each pending alarm is acknowledged; the flag prevents clearing an already empty
             // list.
-            foreach (var a in App.Alarms.PendingMissed) { App.Alarms.AckMissed(a, reschedule: true); any = true; }
+            foreach (var a in App.Alarms.PendingMissed.ToList()) { App.Alarms.AckMissed(a, reschedule: true); any = true; }
             if (any) App.Alarms.ClearPendingMissed();
         }
 

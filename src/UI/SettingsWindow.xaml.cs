@@ -328,12 +328,14 @@ namespace GuluPet.UI
             }
             if (!SameList(exts, s.ExcludeExtensions)) { s.ExcludeExtensions = exts; changed = true; }
 
+            if (App.Clipboard != null)
+            {
+                if (s.ClipboardHistoryEnabled && !App.Clipboard.IsListening) App.Clipboard.Start();
+                else if (!s.ClipboardHistoryEnabled && App.Clipboard.IsListening) App.Clipboard.Stop();
+            }
             if (!changed) return;
             App.Settings.Save();
             Bus.RaiseSettingsChanged();
-            if (App.Clipboard == null) return;
-            if (s.ClipboardHistoryEnabled && !App.Clipboard.IsListening) App.Clipboard.Start();
-            else if (!s.ClipboardHistoryEnabled && App.Clipboard.IsListening) App.Clipboard.Stop();
         }
 
         private static bool SameList(List<string> a, List<string> b)
