@@ -1,11 +1,12 @@
 /*
  * Reads and writes the app's JSON files with one shared set of serializer options: camelCase
- * names, read case-insensitively. Load falls back to the caller's default when the file is
- * missing or unreadable, LoadFromText returns null on bad text, and Save writes to a temporary
- * file first and reports success instead of throwing.
+ * names, read case-insensitively, Chinese written as is rather than escaped. Load falls back to
+ * the caller's default when the file is missing or unreadable, LoadFromText returns null on bad
+ * text, and Save writes to a temporary file first and reports success instead of throwing.
  */
 using System;
 using System.IO;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace GuluPet.Core
@@ -16,7 +17,8 @@ namespace GuluPet.Core
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             PropertyNameCaseInsensitive = true,
-            WriteIndented = true
+            WriteIndented = true,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
         /// <summary>文件不存在或损坏时返回 fallback。</summary>

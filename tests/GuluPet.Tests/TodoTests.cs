@@ -47,7 +47,9 @@ public class TodoTests
         Assert.Equal(a.Id, only.Id);
         Assert.Equal("写周报", only.Text);
         Assert.True(only.Done);
-        Assert.Contains("\"items\"", File.ReadAllText(AppPaths.TodoFile));
+        var saved = File.ReadAllText(AppPaths.TodoFile);
+        Assert.Contains("\"items\"", saved);
+        Assert.Contains("写周报", saved);
     }
 
     [Fact]
