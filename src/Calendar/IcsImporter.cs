@@ -250,10 +250,8 @@ namespace GuluPet.Calendar
             // ToAlarms imports the event as a one-time alarm.
             if (freq == "DAILY" || freq == "WEEKLY")
             {
+                // WEEKLY 未给 BYDAY 时留空，由 ToAlarms 用起始日那天（RRULE 可能先于 DTSTART）
                 ev.Recurrence = freq; ev.Count = count; ev.UntilLocal = until; ev.Days = byDay;
-                // 若 WEEKLY 但未给 BYDAY：默认用起始日那天
-                if (freq == "WEEKLY" && byDay.Count == 0)
-                    ev.Days.Add(ev.StartLocal.DayOfWeek);
             }
         }
 

@@ -7,7 +7,7 @@ using System;
 
 namespace GuluPet.Core
 {
-    public enum Emotion { Calm, Happy, Sad, Worried }
+    public enum Emotion { Calm, Happy, Sad }
 
     /// <summary>长期状态：好感、饱食、事件计数。独立于用户 settings。</summary>
     public class PetState

@@ -118,8 +118,9 @@ namespace GuluPet.Pet
             else if (_sleeping && idle < 6) WakeUp(true);
 
             // Sleep starts after 240 s idle and waking needs under 6 s idle, so the pet does not
-            // flip between the two. While asleep, nothing else in the heartbeat runs.
-            if (_sleeping) return;
+            // flip between the two. While asleep, only desktop organizing (step 6), which waits for
+            // a longer idle, still runs.
+            if (_sleeping) { App.MaybeAutoOrganize(idle); return; }
 
             // 2) 专注/工作模式：形象安静陪伴
             if (set.WorkMode)
@@ -140,7 +141,7 @@ namespace GuluPet.Pet
                 // Shows run only if the user was active within the last 150 s. Each show pushes
                 // the opposite one at least 60 s out, so a mood swing does not trigger the other
                 // animation right away.
-                if (emo == Emotion.Worried && local > _nextSadShow)
+                if (emo == Emotion.Sad && local > _nextSadShow)
                 {
                     _nextSadShow = local.AddSeconds(_rnd.Next(150, 360));
                     _nextHappyShow = local.AddSeconds(60);

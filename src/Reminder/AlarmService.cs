@@ -2,7 +2,8 @@
  * Holds the alarm list, persists it through Json, and polls it every five seconds on the UI
  * dispatcher to raise Triggered or MissedDetected. CheckDue compares each alarm's most recent
  * occurrence with LastFiredUtc and LastMissedNotifiedLocal so that an occurrence is reported only
- * once. Occurrences reached within GraceMinutes fire, while later ones are reported as missed.
+ * once. Occurrences reached within GraceMinutes fire, while later ones are reported as missed;
+ * occurrences from before CreatedUtc, the time an alarm was added or last saved, do neither.
  * CollectMissed is a separate startup scan over occurrences before the session began, and it uses
  * the time Load last ran as its reference. Every mutating method saves immediately.
  */
@@ -86,8 +87,8 @@ namespace GuluPet.Reminder
         {
             if (a == null) return null!;
             if (string.IsNullOrEmpty(a.Id)) a.Id = Guid.NewGuid().ToString("N");
-            // CreatedUtc is always reset to the time of adding, so CollectMissed ignores
-            // occurrences from before that moment.
+            // CreatedUtc is always reset to the time of adding, so CheckDue and CollectMissed
+            // ignore occurrences from before that moment.
             a.CreatedUtc = DateTime.UtcNow;
             _alarms.Add(a);
             Save();
@@ -153,6 +154,7 @@ namespace GuluPet.Reminder
                 }
                 var lastOcc = MostRecentOccurrence(a, now);
                 if (lastOcc is null) continue;
+                if (lastOcc.Value < a.CreatedUtc.ToLocalTime()) continue;
                 var lastFired = a.LastFiredUtc?.ToLocalTime() ?? DateTime.MinValue;
                 // If this occurrence has already fired, nothing happens; firing records the
                 // current time, so later ticks skip the same occurrence.

@@ -157,6 +157,7 @@ namespace GuluPet.UI
             {
                 App.Alarms.Toggle(a);
                 RefreshList();
+                App.RefreshSleepWake();
             }
         }
 
@@ -278,8 +279,10 @@ namespace GuluPet.UI
                 target.Hour = hour;
                 target.Minute = minute;
             }
-            // Saving always re-enables the alarm and drops any snooze state.
+            // Saving always re-enables the alarm, drops any snooze state and restarts its schedule
+            // from now, so an earlier slot is neither fired nor reported as missed.
             target.Enabled = true;
+            target.CreatedUtc = DateTime.UtcNow;
             target.SnoozeUntilLocal = null;
             target.SnoozeCount = 0;
             // A new alarm is added to the service; an edited one is already changed in place, so

@@ -167,8 +167,9 @@ namespace GuluPet.UI
             if (skin != null && skin.Accessories != null && skin.Accessories.Count > 0)
                 foreach (var a in skin.Accessories)
                     list.Add(new AccOption { Id = a.Id, Name = a.Name });
-            AccessoryCombo.ItemsSource = list;
+            // 先记下当前配饰：换列表时 WPF 清空选择，Accessory_Changed 会把配饰存成空
             var current = App.Settings.Current.EquippedAccessory ?? "";
+            AccessoryCombo.ItemsSource = list;
             int idx = 0;
             for (int i = 0; i < list.Count; i++)
                 if (string.Equals(list[i].Id, current, StringComparison.OrdinalIgnoreCase)) { idx = i; break; }
@@ -1002,6 +1003,7 @@ namespace GuluPet.UI
                 foreach (var alarm in alarms)
                     App.Alarms.Add(alarm);
                 App.Alarms.Save();
+                App.RefreshSleepWake();
                 ConfirmWindow.Ask("导入完成", "已添加 " + alarms.Count + " 个提醒。", "知道了", false);
                 Log.Info("日历导入: " + dlg.FileName + " → " + alarms.Count + " 个提醒");
             }

@@ -1,5 +1,7 @@
+using System.Reflection;
 using GuluPet.Calendar;
 using GuluPet.Core;
+using GuluPet.Reminder;
 using Xunit;
 
 namespace GuluPet.Tests;
@@ -28,6 +30,8 @@ public class AlarmTests
     public void IcsImport_UnfoldsLinesAndMapsOneOffWeeklyAndSkipped()
     {
         var next = DateTime.Now.AddYears(1).ToString("yyyyMMdd");
+        var tuesday = DateTime.Now.AddYears(1).Date;
+        while (tuesday.DayOfWeek != DayOfWeek.Tuesday) tuesday = tuesday.AddDays(1);
         var ics = string.Join("\r\n",
             "BEGIN:VCALENDAR",
             "BEGIN:VEVENT",
@@ -41,6 +45,11 @@ public class AlarmTests
             "RRULE:FREQ=WEEKLY;BYDAY=MO,WE",
             "END:VEVENT",
             "BEGIN:VEVENT",
+            "SUMMARY:Standup",
+            "RRULE:FREQ=WEEKLY",
+            "DTSTART:" + tuesday.ToString("yyyyMMdd") + "T080000",
+            "END:VEVENT",
+            "BEGIN:VEVENT",
             "SUMMARY:Old",
             "DTSTART:20200101T080000",
             "END:VEVENT",
@@ -49,14 +58,54 @@ public class AlarmTests
         var events = IcsImporter.Parse(ics);
         var alarms = IcsImporter.ToAlarms(events, out int skipped);
 
-        Assert.Equal(3, events.Count);
+        Assert.Equal(4, events.Count);
         Assert.Equal(1, skipped);
-        Assert.Equal(2, alarms.Count);
+        Assert.Equal(3, alarms.Count);
         Assert.Equal("Team meeting", alarms[0].Label);
         Assert.Equal(AlarmKind.Once, alarms[0].Kind);
         Assert.Equal(9, alarms[0].OnceAtLocal.Hour);
         Assert.Equal(AlarmKind.Weekly, alarms[1].Kind);
         Assert.Equal(new List<int> { 1, 3 }, alarms[1].Days);
         Assert.Equal(19, alarms[1].Hour);
+        // A WEEKLY rule without BYDAY, written before DTSTART, takes the start's weekday.
+        Assert.Equal(new List<int> { 2 }, alarms[2].Days);
+    }
+}
+
+// Adds alarms through AlarmService and runs the check its timer makes, with the data root in a
+// temporary folder; Start is never called, so no WPF type is loaded.
+[Collection("AppPaths")]
+public class AlarmServiceTests
+{
+    [Fact]
+    public void CheckDue_FiresOrReportsOnlySlotsAfterTheAlarmWasAdded()
+    {
+        using var root = new TempDataRoot();
+        var svc = new AlarmService();
+        var fired = new List<Alarm>();
+        var missed = new List<Alarm>();
+        svc.Triggered += fired.Add;
+        svc.MissedDetected += missed.Add;
+        var checkDue = typeof(AlarmService).GetMethod("CheckDue", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        Alarm EveryDayAt(DateTime t) => svc.Add(new Alarm
+        {
+            Kind = AlarmKind.Weekly, Days = new List<int> { 1, 2, 3, 4, 5, 6, 7 }, Hour = t.Hour, Minute = t.Minute
+        });
+
+        // Slots that passed before the alarm was added neither ring nor count as missed.
+        var late = EveryDayAt(DateTime.Now.AddMinutes(-30));
+        var recent = EveryDayAt(DateTime.Now.AddMinutes(-2));
+        checkDue.Invoke(svc, null);
+        Assert.Empty(fired);
+        Assert.Empty(missed);
+
+        // For alarms added two days ago, the slot within the grace period rings and the older one
+        // is reported as missed, each once.
+        late.CreatedUtc = recent.CreatedUtc = DateTime.UtcNow.AddDays(-2);
+        checkDue.Invoke(svc, null);
+        checkDue.Invoke(svc, null);
+        Assert.Same(recent, Assert.Single(fired));
+        Assert.Same(late, Assert.Single(missed));
+        Assert.Same(late, Assert.Single(svc.PendingMissed));
     }
 }
