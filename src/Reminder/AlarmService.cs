@@ -3,7 +3,8 @@
  * dispatcher to raise Triggered or MissedDetected. CheckDue compares each alarm's most recent
  * occurrence with LastFiredUtc and LastMissedNotifiedLocal so that an occurrence is reported only
  * once. Occurrences reached within GraceMinutes fire, while later ones are reported as missed;
- * occurrences from before CreatedUtc, the time an alarm was added or last saved, do neither.
+ * occurrences from before CreatedUtc, the time an alarm was added, last saved or last switched on,
+ * do neither.
  * CollectMissed is a separate startup scan over occurrences before the session began, and it uses
  * the time Load last ran as its reference. Every mutating method saves immediately.
  */
@@ -87,8 +88,8 @@ namespace GuluPet.Reminder
         {
             if (a == null) return null!;
             if (string.IsNullOrEmpty(a.Id)) a.Id = Guid.NewGuid().ToString("N");
-            // CreatedUtc is always reset to the time of adding, so CheckDue and CollectMissed
-            // ignore occurrences from before that moment.
+            // CreatedUtc is always reset to the time of adding, as Toggle does when it switches an
+            // alarm on, so CheckDue and CollectMissed ignore occurrences from before that moment.
             a.CreatedUtc = DateTime.UtcNow;
             _alarms.Add(a);
             Save();
@@ -111,6 +112,9 @@ namespace GuluPet.Reminder
             // Disabling an alarm also cancels any snooze, so re-enabling it does not resume an old
             // countdown.
             if (!a.Enabled) { a.SnoozeUntilLocal = null; a.SnoozeSetUtc = null; }
+            // Re-enabling restarts the schedule from now, so a slot that passed while it was off
+            // is not reported as missed.
+            else a.CreatedUtc = DateTime.UtcNow;
             Save();
         }
 

@@ -107,5 +107,15 @@ public class AlarmServiceTests
         Assert.Same(recent, Assert.Single(fired));
         Assert.Same(late, Assert.Single(missed));
         Assert.Same(late, Assert.Single(svc.PendingMissed));
+
+        // An alarm switched off before its slot and on again after it neither rings nor counts as
+        // missed for that slot.
+        var paused = EveryDayAt(DateTime.Now.AddMinutes(-30));
+        paused.CreatedUtc = DateTime.UtcNow.AddDays(-2);
+        svc.Toggle(paused);
+        svc.Toggle(paused);
+        checkDue.Invoke(svc, null);
+        Assert.Same(recent, Assert.Single(fired));
+        Assert.Same(late, Assert.Single(missed));
     }
 }
