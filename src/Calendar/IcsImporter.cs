@@ -135,10 +135,10 @@ namespace GuluPet.Calendar
         /// </summary>
         static string Unescape(string s)
         {
-            // ICS: \n \, \; \\ 简单还原
-            return (s ?? "")
+            // ICS: \n \, \; \\ 简单还原；\\ 先换成占位符，免得 \\n 里的 n 被当成换行
+            return (s ?? "").Replace("\\\\", "\0")
                 .Replace("\\n", " ").Replace("\\N", " ")
-                .Replace("\\,", ",").Replace("\\;", ";").Replace("\\\\", "\\");
+                .Replace("\\,", ",").Replace("\\;", ";").Replace("\0", "\\");
         }
 
         /// <summary>
@@ -257,11 +257,13 @@ namespace GuluPet.Calendar
 
         /// <summary>
         /// 把 ICS 事件转成提醒：每条事件一条提醒，不展开重复规则；
-        /// 已过期或全天事件不导入，计入 skipped。
+        /// 已过期（重复事件看 UNTIL / COUNT 是否已结束）或全天事件不导入，计入 skipped。
         /// </summary>
         public static List<Alarm> ToAlarms(List<IcsEvent> events, out int skipped)
         {
-            // skipped counts the events dropped for being past or all-day.
+            // skipped counts the events dropped for being past or all-day. A recurring event whose
+            // start has passed still counts as current until its UNTIL, or the last day its COUNT
+            // can reach, has gone by.
             skipped = 0;
             var list = new List<Alarm>();
             if (events == null) return list;
@@ -269,7 +271,9 @@ namespace GuluPet.Calendar
             foreach (var ev in events)
             {
                 // 这里简化为每条 ICS 事件一条提醒：起始时刻固定，Days 由 RRULE 决定
-                if (ev.StartLocal < System.DateTime.Now.AddMinutes(-5)) { skipped++; continue; }
+                bool ended = string.IsNullOrEmpty(ev.Recurrence) || ev.UntilLocal < System.DateTime.Now
+                    || (ev.Count > 0 && ev.StartLocal.AddDays(ev.Recurrence == "DAILY" ? ev.Count - 1 : 7 * ((ev.Count - 1) / Math.Max(1, ev.Days.Count) + 1)) < System.DateTime.Now);
+                if (ev.StartLocal < System.DateTime.Now.AddMinutes(-5) && ended) { skipped++; continue; }
                 if (!ev.HasTime) { skipped++; continue; }  // 全天事件不导入
 
                 // A blank summary gets the default label. Labels are trimmed and capped at 40

@@ -162,6 +162,8 @@ namespace GuluPet.ClipboardHistory
         public void Clear()
         {
             _items.Clear();
+            // 清空后再复制同一段文字也要记下
+            _lastText = "";
             RaiseChanged();
         }
 
@@ -170,6 +172,7 @@ namespace GuluPet.ClipboardHistory
         {
             if (item == null) return;
             _items.Remove(item);
+            if (item.Text == _lastText) _lastText = "";
             RaiseChanged();
         }
 

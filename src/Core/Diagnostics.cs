@@ -1,6 +1,7 @@
 /*
  * Builds a troubleshooting zip in the backups folder. The file name carries the local time down to
- * the second. The zip holds system details, the settings with ApiKey removed, the pet state file,
+ * the second, with a counter added when that name is taken. The zip holds system details, the
+ * settings with ApiKey removed (or a note in their place when they don't parse), the pet state file,
  * the self-test file, module counts and up to three of the most recently written logs. Each part
  * is gathered on its own terms. A missing file becomes an empty entry and a read error becomes a
  * one-line message. The screen, skin and count sections each catch their own exceptions, so one
@@ -43,10 +44,11 @@ namespace GuluPet.Core
         /// <summary>导出到 backups 目录下的 zip，返回路径；失败返回 null。</summary>
         public static string Export()
         {
-            // The timestamp has one-second resolution, so each export gets a distinct name unless
-            // two run within the same second.
+            // The timestamp has one-second resolution, so a second export within the same second
+            // gets -2, -3 … after it instead of failing on the first one's file.
             var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
             var path = Path.Combine(AppPaths.BackupDir, "diagnose-" + stamp + ".zip");
+            for (int n = 2; File.Exists(path); n++) path = Path.Combine(AppPaths.BackupDir, "diagnose-" + stamp + "-" + n + ".zip");
             try
             {
                 Directory.CreateDirectory(AppPaths.BackupDir);
@@ -105,7 +107,7 @@ namespace GuluPet.Core
         private static string BuildSystemInfo()
         {
             var sb = new StringBuilder();
-            var proc = Process.GetCurrentProcess();
+            using var proc = Process.GetCurrentProcess();
             sb.AppendLine("GuluPet 诊断信息");
             sb.AppendLine("生成时间: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             // Falls back to 1.0 when the assembly reports no version.
@@ -174,6 +176,8 @@ namespace GuluPet.Core
             return sb.ToString();
         }
 
+        private const string UnreadableSettings = "设置文件无法解析，原文可能含 API Key，未附上";
+
         private static string SanitizedSettings()
         {
             var raw = SafeRead(AppPaths.SettingsFile);
@@ -183,13 +187,13 @@ namespace GuluPet.Core
             try
             {
                 // Reloads the settings into AppSettings, clears ApiKey and re-serializes with the
-                // shared options.
+                // shared options. Text that does not parse is left out, since it may hold the key.
                 var s = Json.Load<AppSettings>(AppPaths.SettingsFile, null);
-                if (s == null) return raw;
+                if (s == null) return UnreadableSettings;
                 s.ApiKey = null;  // 诊断包可能被用户主动发给别人，key 一律剔掉
                 return System.Text.Json.JsonSerializer.Serialize(s, Json.Options);
             }
-            catch { return raw; }
+            catch { return UnreadableSettings; }
         }
 
         private static double GetTotalMemoryGb()

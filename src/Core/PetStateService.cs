@@ -1,6 +1,6 @@
 /*
  * Owns the single live PetState: it loads the state, ages it with time, applies interaction
- * effects and writes it back. Load and Tick run the time-based decay. Interaction methods change
+ * effects and writes it back. Load, Tick and Save run the time-based decay. Interaction methods change
  * values, then mark the state dirty, raise the pet-state event and try a throttled save.
  * Save(true) bypasses both the dirty flag and the throttle.
  */
@@ -39,7 +39,9 @@ namespace GuluPet.Core
             if (!force && !_dirty) return;
             // 频繁的交互不要每下都写盘，压到至少 60 秒一次
             if (!force && (now - _lastSave).TotalSeconds < 60) return;
-            // Both timestamps move to the save time, so the next decay counts from here.
+            // The decay since the last tick is charged first; then both timestamps move to the
+            // save time, so the next decay counts from here.
+            ApplyDecay();
             _state.LastSeenUtc = now;
             _state.LastDecayUtc = now;
             Json.Save(AppPaths.PetStateFile, _state);

@@ -83,7 +83,7 @@ namespace GuluPet.Core
             // 同一类别连着两次不一样
             string pick = pool[_rnd.Next(pool.Count)];
             if (pool.Count > 1 && _last.TryGetValue(category, out var prev) && prev == pick)
-                pick = pool[(_rnd.Next(pool.Count) + 1) % pool.Count];
+                pick = pool[(pool.IndexOf(pick) + 1 + _rnd.Next(pool.Count - 1)) % pool.Count];
             _last[category] = pick;
 
             // 语料里的 {n} 换成宠物名

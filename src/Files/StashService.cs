@@ -149,12 +149,12 @@ namespace GuluPet.Files
         }
 
         /// <summary>
-        /// Captures the list under the lock and writes the index file outside it.
+        /// Copies the list under the lock and writes the index file outside it.
         /// </summary>
         public void Save()
         {
             StashFile snap;
-            lock (_gate) { snap = new StashFile { Items = _entries }; }
+            lock (_gate) { snap = new StashFile { Items = new List<StashEntry>(_entries) }; }
             Json.Save(AppPaths.StashFile, snap);
         }
 
@@ -357,9 +357,9 @@ namespace GuluPet.Files
                     }
                 }
                 // The index entry is removed only after the move succeeds. A thrown move leaves
-                // both the item and its entry in place.
-                if (Directory.Exists(stored)) Directory.Move(stored, dest);
-                else File.Move(stored, dest);
+                // both the item and its entry in place. Folders on another volume are copied, then
+                // deleted.
+                MoveRobust(stored, dest, Directory.Exists(stored));
                 RemoveEntry(e);
                 message = "已经放回原处";
                 return true;
@@ -516,7 +516,7 @@ namespace GuluPet.Files
 
         /// <summary>
         /// Tries the plain name, then base-1.ext, base-2.ext and so on, checking both files and
-        /// folders. photo.jpg becomes photo-1.jpg if it is taken.
+        /// folders and the names in the index. photo.jpg becomes photo-1.jpg if it is taken.
         /// </summary>
         private string UniqueStoredName(string name)
         {
@@ -524,7 +524,8 @@ namespace GuluPet.Files
             var ext = Path.GetExtension(name);
             var candidate = name;
             int i = 1;
-            while (File.Exists(Path.Combine(AppPaths.StashDir, candidate)) || Directory.Exists(Path.Combine(AppPaths.StashDir, candidate)))
+            while (File.Exists(Path.Combine(AppPaths.StashDir, candidate)) || Directory.Exists(Path.Combine(AppPaths.StashDir, candidate))
+                   || Snapshot().Exists(x => string.Equals(x.StoredName, candidate, StringComparison.OrdinalIgnoreCase)))
             {
                 candidate = baseName + "-" + i + ext;
                 i++;

@@ -60,8 +60,9 @@ public class HealthService
         {
             var s = App.Settings.Current;
             // Rounds the remaining time up to whole minutes and never goes below zero; with 30
-            // minutes set and 1,750 seconds counted, ceil(50 / 60) gives 1.
-            return Math.Max(0, (int)Math.Ceiling((s.WaterMinutes * 60 - _waterSeconds) / 60.0));
+            // minutes set and 1,750 seconds counted, ceil(50 / 60) gives 1. The setting is clamped
+            // as in Tick.
+            return Math.Max(0, (int)Math.Ceiling((Math.Max(15, Math.Min(24 * 10, s.WaterMinutes)) * 60 - _waterSeconds) / 60.0));
         }
     }
 

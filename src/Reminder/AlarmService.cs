@@ -228,9 +228,9 @@ namespace GuluPet.Reminder
                 var last = MostRecentOccurrence(a, _sessionStartLocal);
                 if (last is null) continue;
                 if (last.Value < sevenDays) continue;
-                // Occurrences in the last 60 seconds before the session started are left for
-                // CheckDue, which will still fire them within the grace period.
-                if (last.Value > _sessionStartLocal.AddSeconds(-60)) continue;
+                // Occurrences within the grace period before the session started are left for
+                // CheckDue, which fires them or reports them missed itself.
+                if (last.Value > _sessionStartLocal.AddMinutes(-GraceMinutes)) continue;
                 if (last.Value < a.CreatedUtc.ToLocalTime()) continue;
                 if (a.LastMissedNotifiedLocal is { } notified && notified >= last.Value) continue;
                 var firedLocal = a.LastFiredUtc?.ToLocalTime() ?? DateTime.MinValue;

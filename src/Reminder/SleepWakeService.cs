@@ -86,8 +86,9 @@ namespace GuluPet.Reminder
 
             dynamic trig = task.Triggers.Create(1); // TASK_TRIGGER_TIME
             // Uses 24-hour time with no offset appended, so a reminder due at 7:05 PM becomes a
-            // string ending in T19:05:00, in local clock time.
-            trig.StartBoundary = fireAtLocal.ToString("yyyy-MM-dd'T'HH:mm:ss");
+            // string ending in T19:05:00, in local clock time. The invariant culture keeps the
+            // Gregorian year and the colons whatever the user's culture.
+            trig.StartBoundary = fireAtLocal.ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             trig.Enabled = true;
 
             dynamic action = task.Actions.Create(0); // TASK_ACTION_EXEC

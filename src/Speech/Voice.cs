@@ -57,13 +57,11 @@ namespace GuluPet.Speech
             if (_voice == null) return;
             try
             {
+                // 语速在朗读前设好；默认 0 也要设，免得沿用上一次的语速
+                try { _type.InvokeMember("Rate", BindingFlags.SetProperty, null, _voice, new object[] { rate }); }
+                catch { /* 部分引擎不支持 */ }
                 // SVSFlagsAsync = 1 异步朗读
                 _type.InvokeMember("Speak", BindingFlags.InvokeMethod, null, _voice, new object[] { text, 1 });
-                if (rate != 0)
-                {
-                    try { _type.InvokeMember("Rate", BindingFlags.SetProperty, null, _voice, new object[] { rate }); }
-                    catch { /* 部分引擎不支持 */ }
-                }
             }
             catch (Exception ex)
             {

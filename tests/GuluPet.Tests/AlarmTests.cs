@@ -53,14 +53,24 @@ public class AlarmTests
             "SUMMARY:Old",
             "DTSTART:20200101T080000",
             "END:VEVENT",
+            "BEGIN:VEVENT",
+            "SUMMARY:Pills",
+            "DTSTART:20200101T070000",
+            "RRULE:FREQ=DAILY",
+            "END:VEVENT",
+            "BEGIN:VEVENT",
+            "SUMMARY:Course",
+            "DTSTART:20200101T070000",
+            "RRULE:FREQ=DAILY;UNTIL=20210101",
+            "END:VEVENT",
             "END:VCALENDAR");
 
         var events = IcsImporter.Parse(ics);
         var alarms = IcsImporter.ToAlarms(events, out int skipped);
 
-        Assert.Equal(4, events.Count);
-        Assert.Equal(1, skipped);
-        Assert.Equal(3, alarms.Count);
+        Assert.Equal(6, events.Count);
+        Assert.Equal(2, skipped);
+        Assert.Equal(4, alarms.Count);
         Assert.Equal("Team meeting", alarms[0].Label);
         Assert.Equal(AlarmKind.Once, alarms[0].Kind);
         Assert.Equal(9, alarms[0].OnceAtLocal.Hour);
@@ -69,6 +79,10 @@ public class AlarmTests
         Assert.Equal(19, alarms[1].Hour);
         // A WEEKLY rule without BYDAY, written before DTSTART, takes the start's weekday.
         Assert.Equal(new List<int> { 2 }, alarms[2].Days);
+        // A daily event that began years ago and still recurs is imported; one whose UNTIL has
+        // passed is not.
+        Assert.Equal("Pills", alarms[3].Label);
+        Assert.Equal(7, alarms[3].Days.Count);
     }
 }
 

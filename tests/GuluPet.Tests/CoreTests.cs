@@ -1,3 +1,4 @@
+using System.Reflection;
 using GuluPet.Core;
 using Xunit;
 
@@ -41,5 +42,18 @@ public class CoreTests
         Assert.Null(Json.LoadFromText<PetState>("{ this is not json "));
         var fallback = new PetState();
         Assert.Same(fallback, Json.Load(path, fallback));
+    }
+}
+
+[Collection("AppPaths")]
+public class DiagnosticsTests
+{
+    [Fact]
+    public void SettingsThatDoNotParse_AreLeftOutOfThePackage()
+    {
+        using var root = new TempDataRoot();
+        File.WriteAllText(AppPaths.SettingsFile, "{ \"apiKey\": \"sk-secret\", ");
+        var sanitized = typeof(Diagnostics).GetMethod("SanitizedSettings", BindingFlags.Static | BindingFlags.NonPublic)!;
+        Assert.DoesNotContain("sk-secret", (string)sanitized.Invoke(null, null)!);
     }
 }

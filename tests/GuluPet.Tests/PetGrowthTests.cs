@@ -26,6 +26,11 @@ public class PetGrowthTests
         Assert.Equal(55, back.Current.Affection, 3);
         Assert.Equal(1, back.Current.TotalFeeds);
         Assert.Equal(1, back.Current.TotalTouches);
+
+        // A save an hour after the last decay charges that hour (4 satiety) before it moves on.
+        back.Current.LastDecayUtc = DateTime.UtcNow.AddHours(-1);
+        back.Save(true);
+        Assert.Equal(96, back.Current.Satiety, 1);
     }
 
     [Fact]
