@@ -115,7 +115,7 @@ namespace GuluPet.Files
                     // Only real moves are recorded, so rollback never touches an item that stayed
                     // where it was.
                     if (!string.Equals(to, from, StringComparison.OrdinalIgnoreCase))
-                    { if (isDir) Directory.Move(from, to); else File.Move(from, to); moved.Add((e, from, to)); e.StoredName = Path.GetFileName(to); }
+                    { MoveRobust(from, to, isDir); moved.Add((e, from, to)); e.StoredName = Path.GetFileName(to); }
                 }
                 // 搬完了再切路径、重写索引
                 if (moved.Count > 0)
@@ -138,7 +138,7 @@ namespace GuluPet.Files
                     try
                     {
                         var (e, from, to) = moved[k];
-                        if (Directory.Exists(to) && !Directory.Exists(from)) Directory.Move(to, from);
+                        if (Directory.Exists(to) && !Directory.Exists(from)) MoveRobust(to, from, true);
                         else if (File.Exists(to) && !File.Exists(from)) File.Move(to, from);
                         e.StoredName = Path.GetFileName(from);
                     }
