@@ -670,8 +670,8 @@ namespace GuluPet
             string file = _anim.Advance(dtMs);
             if (file != _lastFrameFile)
             {
-                _lastFrameFile = file;
                 RenderFrame(false);
+                _lastFrameFile = file;
             }
             // A finished non-looping state always hands over to idle through OnStateFinished.
             if (_anim.Finished)

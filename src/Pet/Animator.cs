@@ -45,9 +45,9 @@ namespace GuluPet.Pet
         public void Play(string stateName, bool force = false)
         {
             if (_skin == null) return;
-            // This compares the requested name, while GetState may resolve an unknown name to
-            // idle, so such a call restarts idle every time.
-            if (!force && _state != null && _state.Name == stateName) return;
+            // This compares the resolved state, so an unknown name that GetState turns into the
+            // idle already playing does not restart it.
+            if (!force && _state != null && _state == _skin.GetState(stateName)) return;
             var next = _skin.GetState(stateName);
             if (next == null) return;
             if (next.Frames == null || next.Frames.Length == 0) return;

@@ -118,9 +118,9 @@ namespace GuluPet.Pet
             else if (_sleeping && idle < 6) WakeUp(true);
 
             // Sleep starts after 240 s idle and waking needs under 6 s idle, so the pet does not
-            // flip between the two. While asleep, only desktop organizing (step 6), which waits for
-            // a longer idle, still runs.
-            if (_sleeping) { App.MaybeAutoOrganize(idle); return; }
+            // flip between the two. While asleep, only desktop organizing (step 6) and the skin
+            // behaviors (step 8), whose idle rules wait for a longer idle, still run.
+            if (_sleeping) { App.MaybeAutoOrganize(idle); CheckSkinBehaviors(local, idle); return; }
 
             // 2) 专注/工作模式：形象安静陪伴
             if (set.WorkMode)
@@ -386,6 +386,9 @@ namespace GuluPet.Pet
                         if ((now - last).TotalMinutes < Math.Max(5, rule.EveryMinutes)) continue;
                     }
                     _behaviorLast[rule] = now;
+                    // A rule that fires while asleep wakes the pet, so the next heartbeat can put
+                    // it back to sleep.
+                    _sleeping = false;
                     _pet.PlayState(string.IsNullOrWhiteSpace(rule.State) ? "happy" : rule.State, force: true);
                     if (set.ShowBubbles && !string.IsNullOrWhiteSpace(rule.Line))
                         _pet.Say(rule.Line, 3800);

@@ -183,8 +183,9 @@ namespace GuluPet.Pet
         }
 
         /// <summary>
-        /// Only backslashes and double quotes are escaped, and null becomes an empty string.
+        /// Escaped by the app's JSON encoder, which also escapes line breaks, tabs and other
+        /// control characters but keeps Chinese as written; null becomes an empty string.
         /// </summary>
-        private static string Escape(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""); }
+        private static string Escape(string s) { return System.Text.Json.JsonEncodedText.Encode(s ?? "", Json.Options.Encoder).ToString(); }
     }
 }

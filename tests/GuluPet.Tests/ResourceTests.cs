@@ -2,6 +2,7 @@
  * Checks the resources shipped under src/assets straight from the source tree: each built-in
  * skin.json carries what SelfTest requires, with its frame and accessory files present and all
  * frames one size, and both quote files parse into QuoteBank with every category the code asks for.
+ * The workshop's generated skin.json is read back the same way.
  */
 using System.Text.Json;
 using GuluPet.Core;
@@ -54,6 +55,17 @@ public class ResourceTests
             Assert.Single(sizes);
         }
         Assert.True(new FileInfo(Path.Combine(Assets(), "skins", "cat", "idle_00.png")).Length > 1000);
+    }
+
+    // 工坊生成的 skin.json：多行简介要转义，清单仍可解析且文字原样读回。
+    [Fact]
+    public void SkinPackBuilder_JsonKeepsMultiLineDescription()
+    {
+        var draft = new PackDraft { Name = "小\"猫\"", Description = "第一行\r\n第二行\t完" };
+        draft.States["idle"] = new List<string> { "idle_00.png" };
+        var js = Json.LoadFromText<Skin.SkinJson>(SkinPackBuilder.BuildJson(draft));
+        Assert.Equal(draft.Description, js?.Description);
+        Assert.Equal(draft.Name, js!.Name);
     }
 
     [Fact]
