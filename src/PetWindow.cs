@@ -1108,9 +1108,9 @@ namespace GuluPet
             _dragStartAnchorY = _anchorY;
             _dragging = true;
             _dragMoved = false;
-            // Any walk or fall in progress is cancelled by the press.
+            // Any walk in progress is cancelled by the press; a fall only once the press becomes
+            // a drag, so a plain click does not leave the pet in mid-air.
             _walking = false;
-            _falling = false;
             // Mouse capture keeps moves and the release arriving while the cursor is outside the
             // image.
             PetImage.CaptureMouse();
@@ -1158,6 +1158,7 @@ namespace GuluPet
             if (!_dragMoved && (Math.Abs(dx) > 4 || Math.Abs(dy) > 4))
             {
                 _dragMoved = true;
+                _falling = false;
                 StopLongPress();
                 PlayState("drag", true);
                 ApplyTickInterval();
@@ -1311,7 +1312,7 @@ namespace GuluPet
             _systemHidden = false;
             Show();
             ApplyPosition();
-            StartTimer();
+            if (!_paused) StartTimer();
             if (_skin != null) PlayState("wake", true);
         }
 
@@ -1331,7 +1332,7 @@ namespace GuluPet
                 {
                     Show();
                     ApplyPosition();
-                    StartTimer();
+                    if (!_paused) StartTimer();
                 }
             }
         }

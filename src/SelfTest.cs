@@ -174,7 +174,7 @@ namespace GuluPet
                 // Copying into a MemoryStream gives a plain array whose length the callers can
                 // test.
                 using var ms = new MemoryStream();
-                ri.Stream.CopyTo(ms);
+                using (ri.Stream) ri.Stream.CopyTo(ms);
                 return ms.ToArray();
             }
             catch (Exception ex)
@@ -552,6 +552,7 @@ namespace GuluPet
                 string dir2 = Path.Combine(dir, "bad");
                 Directory.CreateDirectory(dir2);
                 File.Copy(Path.Combine(dir, "skin.json"), Path.Combine(dir2, "skin.json"), true);
+                foreach (var f in new[] { "idle_00.png", "idle_01.png" }) File.Copy(Path.Combine(dir, f), Path.Combine(dir2, f), true);
                 // A two-byte file with an .exe extension is enough to test the refusal.
                 File.WriteAllBytes(Path.Combine(dir2, "evil.exe"), new byte[] { 0x4D, 0x5A });
                 if (File.Exists(zipBad)) File.Delete(zipBad);
@@ -585,7 +586,7 @@ namespace GuluPet
                 var ri = Application.GetResourceStream(new Uri("pack://application:,,,/" + path, UriKind.Absolute));
                 if (ri == null) return null;
                 using var ms = new MemoryStream();
-                ri.Stream.CopyTo(ms);
+                using (ri.Stream) ri.Stream.CopyTo(ms);
                 return ms.ToArray();
             }
             catch { return null; }
@@ -998,7 +999,7 @@ namespace GuluPet
                 Assert("i18n：英文文案", enMenu == "Settings…");
                 // The English quote must be non-empty and contain only ASCII characters.
                 Assert("i18n：英文台词不含中文", IsAscii(enQuote) && enQuote.Length > 0);
-                Assert("i18n：中文台词含中文", !IsAscii(zhQuote));
+                Assert("i18n：中文台词含中文", !string.IsNullOrEmpty(zhQuote) && !IsAscii(zhQuote));
 
                 // 2) 界面文字翻译与还原
                 Assert("i18n：整句翻译", Core.I18n.Translate("待办") == "To-dos");

@@ -104,7 +104,7 @@ namespace GuluPet.Pet
             if (js == null) return null;
 
             // Each missing block falls back to the same values as the property initializers above;
-            // for example, no Canvas gives 256×256.
+            // for example, no Canvas gives 256×256. A display side of 0 or less also becomes 208.
             var skin = new Skin
             {
                 Id = js.Id,
@@ -113,8 +113,8 @@ namespace GuluPet.Pet
                 Version = js.Version,
                 CanvasWidth = js.Canvas != null ? js.Canvas.Width : 256,
                 CanvasHeight = js.Canvas != null ? js.Canvas.Height : 256,
-                DisplayWidth = js.Display != null ? js.Display.Width : 208,
-                DisplayHeight = js.Display != null ? js.Display.Height : 208,
+                DisplayWidth = js.Display != null && js.Display.Width > 0 ? js.Display.Width : 208,
+                DisplayHeight = js.Display != null && js.Display.Height > 0 ? js.Display.Height : 208,
                 AnchorX = js.Anchor != null ? js.Anchor.X : 128,
                 AnchorY = js.Anchor != null ? js.Anchor.Y : 230,
                 BaseDir = baseDir,

@@ -257,10 +257,14 @@ namespace GuluPet.Pet
 
                 SkinLibrary.ReloadExternal();
                 // The skin is looked up by the new id; null means the copied manifest did not load
-                // under finalId.
+                // under finalId, and the copy is then removed so later scans do not load it.
                 var loaded = SkinLibrary.Get(finalId);
                 if (loaded == null)
-                { result.Message = "导入后加载失败，请检查图片与清单"; return result; }
+                {
+                    try { Directory.Delete(dest2, true); } catch { }
+                    SkinLibrary.ReloadExternal();
+                    result.Message = "导入后加载失败，请检查图片与清单"; return result;
+                }
                 result.Ok = true;
                 result.Skin = loaded;
                 result.Message = "导入成功：" + pack.Name + "（" + frameCount + " 帧）";
