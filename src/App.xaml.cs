@@ -830,7 +830,8 @@ namespace GuluPet
                 try
                 {
                     var missed = new List<Alarm>(Alarms.PendingMissed);
-                    if (missed.Count == 0 || missed.Count > 1) return;
+                    // 同一轮错过多个时每个都会来一次，只在最后一个时提示一次。
+                    if (missed.Count == 0 || missed[missed.Count - 1].Id != a.Id) return;
                     NotifyMissed(missed);
                 }
                 catch (Exception ex) { Log.Warn("错过提醒展示失败: " + ex.Message); }
@@ -1364,6 +1365,8 @@ namespace GuluPet
 
         public static void RestartApp()
         {
+            // 先放开单实例锁，否则新进程会当成已有实例而直接退出。
+            try { if (_mutex != null) { _mutex.ReleaseMutex(); _mutex.Dispose(); _mutex = null; } } catch { }
             try
             {
                 var psi = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName) { UseShellExecute = true };

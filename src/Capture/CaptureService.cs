@@ -60,6 +60,7 @@ namespace GuluPet.Capture
             catch (Exception ex)
             {
                 Core.Log.Error("截图失败", ex);
+                RestorePins();
                 if (App.Pet != null)
                 {
                     App.Pet.ShowPet();
@@ -94,8 +95,7 @@ namespace GuluPet.Capture
                 case SnipAction.Cancel:
                     break;
                 case SnipAction.Copy:
-                    CopyToClipboard(r.Image);
-                    Say("复制成功");
+                    Say(CopyToClipboard(r.Image) ? "复制成功" : "复制失败");
                     Remember(r);
                     break;
                 case SnipAction.Pin:
@@ -117,10 +117,10 @@ namespace GuluPet.Capture
             }
         }
 
-        public static void CopyToClipboard(System.Windows.Media.Imaging.BitmapSource image)
+        public static bool CopyToClipboard(System.Windows.Media.Imaging.BitmapSource image)
         {
-            try { if (image != null) System.Windows.Clipboard.SetImage(image); }
-            catch (Exception ex) { Core.Log.Warn("复制到剪贴板失败: " + ex.Message); }
+            try { if (image != null) System.Windows.Clipboard.SetImage(image); return true; }
+            catch (Exception ex) { Core.Log.Warn("复制到剪贴板失败: " + ex.Message); return false; }
         }
 
         private static System.Windows.Media.Imaging.BitmapSource _lastImage;

@@ -227,9 +227,10 @@ namespace GuluPet.Capture
                 var bmp = ScreenCapture.FromBgra(bgra, outW, outH, 0);
                 savedPath = ScreenCapture.NewImagePath("长图");
                 ScreenCapture.SavePng(bmp, savedPath);
-                try { Clipboard.SetImage(bmp); } catch { }
+                string copied = "并复制";
+                try { Clipboard.SetImage(bmp); } catch { copied = "，复制失败"; }
                 Log.Info("长图完成: " + savedPath + " " + outW + "x" + outH);
-                msgLine = "长图拼好了（" + outH + " px），已保存并复制。";
+                msgLine = "长图拼好了（" + outH + " px），已保存" + copied + "。";
             }
             catch (Exception ex)
             {

@@ -254,8 +254,8 @@ namespace GuluPet.Interop
         public static string NormalizeKeyName(string name)
         {
             // Aliases match case-insensitively; for example, "pgup" becomes "PageUp" and "prtsc"
-            // becomes "Snapshot". A single letter is upper-cased, and any other text is returned
-            // trimmed for Enum.TryParse to try as is.
+            // becomes "Snapshot". A single letter is upper-cased, a single digit d becomes "Dd", and
+            // any other text is returned trimmed for Enum.TryParse to try as is.
             switch ((name ?? "").Trim().ToUpperInvariant())
             {
                 case "PRINTSCREEN":
@@ -272,6 +272,7 @@ namespace GuluPet.Interop
                     // Single letters/digits: Key uses A-Z, D0-D9.
                     var t = name.Trim();
                     if (t.Length == 1 && char.IsLetter(t[0])) return t.ToUpperInvariant();
+                    if (t.Length == 1 && char.IsDigit(t[0])) return "D" + t;
                     return t;
             }
         }

@@ -244,7 +244,6 @@ namespace GuluPet.UI
             // When editing, target is the same object as _editing, so the assignments below change
             // the stored alarm directly.
             Alarm target = _editing ?? new Alarm();
-            target.Label = label;
 
             if (OnceRadio.IsChecked == true)
             {
@@ -279,6 +278,7 @@ namespace GuluPet.UI
                 target.Hour = hour;
                 target.Minute = minute;
             }
+            target.Label = label;
             // Saving always re-enables the alarm, drops any snooze state and restarts its schedule
             // from now, so an earlier slot is neither fired nor reported as missed.
             target.Enabled = true;

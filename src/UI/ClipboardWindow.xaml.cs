@@ -55,11 +55,13 @@ public partial class ClipboardWindow : Window
         if (!App.Settings.Current.ClipboardHistoryEnabled)
         {
             ListPanel.Children.Add(Note("剪贴板历史是关闭的，先去「设置 · 扩展」里打开。"));
+            I18n.Refresh(this);
             return;
         }
         if (items.Count == 0)
         {
             ListPanel.Children.Add(Note("复制一段文字试试，它会出现在这里。"));
+            I18n.Refresh(this);
             return;
         }
 

@@ -12,6 +12,7 @@ namespace GuluPet.UI;
 public partial class OnboardingWindow : Window
 {
     private int _step = 1;
+    private bool _workModeOn;   // 本窗口开过工作模式：回退后取消勾选要关回去
     private string _skinId;
     public OnboardingWindow()
     {
@@ -127,11 +128,12 @@ public partial class OnboardingWindow : Window
 
     private void CommitWorkMode()
     {
-        // 默认不开，只有用户主动勾选才开。
-        if (WorkModeChk.IsChecked == true)
+        // 默认不开，只有用户主动勾选才开；勾过又取消的关回去。
+        if (WorkModeChk.IsChecked == true || _workModeOn)
         {
-            App.Settings.Update(c => c.WorkMode = true);
-            Bus.RaiseWorkModeChanged(true);
+            _workModeOn = WorkModeChk.IsChecked == true;
+            App.Settings.Update(c => c.WorkMode = _workModeOn);
+            Bus.RaiseWorkModeChanged(_workModeOn);
         }
     }
 

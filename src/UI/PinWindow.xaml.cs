@@ -36,9 +36,9 @@ namespace GuluPet.UI
             InitializeComponent();
             _source = image;
             Pic.Source = image;
-            // A caller-supplied scale wins; otherwise the window is asked, and any non-positive
-            // result falls back to 1.0. Example: a 300 px wide image at scale 1.5 opens 200 units
-            // wide.
+            // A caller-supplied scale wins; otherwise the window is asked (the system scale while it
+            // has no presentation source), and any non-positive result falls back to 1.0. Example:
+            // a 300 px wide image at scale 1.5 opens 200 units wide.
             var scale = dpiScale > 0 ? dpiScale : VisualTreeHelperSafe.DpiScale(this);
             if (scale <= 0) scale = 1.0;
             _baseW = image.PixelWidth / scale;
@@ -230,7 +230,7 @@ namespace GuluPet.UI
                     return src.CompositionTarget.TransformToDevice.M11;
             }
             catch { }
-            return 1.0;
+            return GuluPet.Interop.WindowFx.SystemDpiScale();
         }
     }
 }

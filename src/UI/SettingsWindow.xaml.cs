@@ -167,7 +167,7 @@ namespace GuluPet.UI
             if (skin != null && skin.Accessories != null && skin.Accessories.Count > 0)
                 foreach (var a in skin.Accessories)
                     list.Add(new AccOption { Id = a.Id, Name = a.Name });
-            // 先记下当前配饰：换列表时 WPF 清空选择，Accessory_Changed 会把配饰存成空
+            // 换列表时 WPF 先清空选择（Accessory_Changed 跳过空选择），再按当前配饰选回
             var current = App.Settings.Current.EquippedAccessory ?? "";
             AccessoryCombo.ItemsSource = list;
             int idx = 0;
@@ -224,7 +224,8 @@ namespace GuluPet.UI
         {
             if (_loading) return;
             var opt = AccessoryCombo.SelectedItem as AccOption;
-            var id = opt != null ? opt.Id : "";
+            if (opt == null) return;
+            var id = opt.Id;
             if (string.Equals(App.Settings.Current.EquippedAccessory, id, StringComparison.OrdinalIgnoreCase)) return;
             App.Settings.Update(s => s.EquippedAccessory = id, true, true);
             if (App.Pet != null) App.Pet.ApplyAccessory();
@@ -880,7 +881,7 @@ namespace GuluPet.UI
             s.HotKeySummon = summon;
             s.HotKeyPomodoro = pomodoro;
             s.HotKeyTodo = todo;
-            if (save && changed)
+            if (changed)
             {
                 App.Settings.Save();
                 HotKeyManager.Apply(s);

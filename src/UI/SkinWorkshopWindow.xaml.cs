@@ -183,7 +183,7 @@ public partial class SkinWorkshopWindow : Window
             }
             catch { }
         }
-        if (_frames.Count == 0) return;
+        if (_frames.Count == 0) { PreviewHint.Visibility = Visibility.Visible; PreviewStateText.Text = row.Name + " · 0 帧"; return; }
         PreviewHint.Visibility = Visibility.Collapsed;
         PreviewImage.Source = _frames[0];
         PreviewStateText.Text = row.Name + " · " + _frames.Count + " 帧";

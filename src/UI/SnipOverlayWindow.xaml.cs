@@ -68,7 +68,7 @@ namespace GuluPet.UI
         private readonly List<Annotation> _annos = new();
         /// <summary>
         /// Annotations taken off by undo, newest last; cleared whenever a new annotation is
-        /// committed or a new selection starts.
+        /// committed or a new selection is made.
         /// </summary>
         private readonly List<Annotation> _redo = new();
         private Color _color = Color.FromRgb(0xF4, 0x43, 0x36);   // 红（默认色）
@@ -418,8 +418,7 @@ namespace GuluPet.UI
                 // 选区过小（单击）：之前有选区就还原，否则取消截图
                 if (_hadSelectionBeforeDrag)
                 {
-                    // Restores the earlier selection; its annotations were already removed when
-                    // the drag began.
+                    // Restores the earlier selection together with its annotations and redo list.
                     _sel = _selBeforeDrag;
                     _hasSelection = true;
                     ApplySelectionVisuals();
@@ -437,8 +436,8 @@ namespace GuluPet.UI
             // The new selection becomes final, then annotations and clip are reset to it.
             _hasSelection = true;
             HideGuides();
-            // Runs again here because the selection changed size; annotations from the old area
-            // would not fit it.
+            // Runs here because the selection changed size; annotations from the old area would
+            // not fit it.
             ClearAnnotations();
             UpdateAnnotationClip();
             ShowToolbar();
@@ -467,9 +466,8 @@ namespace GuluPet.UI
             // Toolbar and scroll hint are hidden so they do not overlap the new drag.
             Toolbar.Visibility = Visibility.Hidden;
             ScrollHint.Visibility = Visibility.Hidden;
-            // Every annotation, the redo list and any edited text are discarded by a new drag,
-            // even when it ends up restoring the old selection.
-            ClearAnnotations();
+            // Annotations and the redo list stay until release: a click restores the old
+            // selection with them, and only a real new selection clears them.
             UpdateAnnotationClip();
             // Capture keeps move and release events coming when the cursor leaves the window
             // during the drag.
@@ -590,7 +588,7 @@ namespace GuluPet.UI
             // 标注层与选区同一剪切几何 → 只会落在选区内。
             Geometry? clip = null;
             // The clip exists only for a finished, non-empty selection; during a drag both layers
-            // are unclipped but also empty.
+            // are unclipped.
             if (_hasSelection && _sel.Width > 0 && _sel.Height > 0)
                 clip = new RectangleGeometry(new Rect(_sel.X, _sel.Y, _sel.Width, _sel.Height));
             // The same geometry clips the preview and the editor, and ComposeSelection's crop
@@ -722,7 +720,7 @@ namespace GuluPet.UI
         /// </summary>
         private void ClearAnnotations()
         {
-            // 新选区开始 → 清旧标注 / redo 栈 / 草稿 / 编辑中的文字。
+            // 新选区确定 → 清旧标注 / redo 栈 / 草稿 / 编辑中的文字。
             CancelText();
             // Redo is cleared too, so undone annotations cannot come back onto the new selection.
             _annos.Clear();

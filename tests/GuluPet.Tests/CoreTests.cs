@@ -1,5 +1,6 @@
 using System.Reflection;
 using GuluPet.Core;
+using GuluPet.Interop;
 using Xunit;
 
 namespace GuluPet.Tests;
@@ -42,6 +43,12 @@ public class CoreTests
         Assert.Null(Json.LoadFromText<PetState>("{ this is not json "));
         var fallback = new PetState();
         Assert.Same(fallback, Json.Load(path, fallback));
+    }
+
+    [Fact]
+    public void HotKeyDigit_MapsToItsKeyName()
+    {
+        Assert.Equal("D5", HotKeyManager.NormalizeKeyName("5"));
     }
 }
 
