@@ -523,9 +523,10 @@ namespace GuluPet.Files
             var baseName = Path.GetFileNameWithoutExtension(name);
             var ext = Path.GetExtension(name);
             var candidate = name;
+            var indexed = Snapshot();
             int i = 1;
             while (File.Exists(Path.Combine(AppPaths.StashDir, candidate)) || Directory.Exists(Path.Combine(AppPaths.StashDir, candidate))
-                   || Snapshot().Exists(x => string.Equals(x.StoredName, candidate, StringComparison.OrdinalIgnoreCase)))
+                   || indexed.Exists(x => string.Equals(x.StoredName, candidate, StringComparison.OrdinalIgnoreCase)))
             {
                 candidate = baseName + "-" + i + ext;
                 i++;

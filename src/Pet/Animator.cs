@@ -47,8 +47,8 @@ namespace GuluPet.Pet
             if (_skin == null) return;
             // This compares the resolved state, so an unknown name that GetState turns into the
             // idle already playing does not restart it.
-            if (!force && _state != null && _state == _skin.GetState(stateName)) return;
             var next = _skin.GetState(stateName);
+            if (!force && _state != null && _state == next) return;
             if (next == null) return;
             if (next.Frames == null || next.Frames.Length == 0) return;
             _state = next;
