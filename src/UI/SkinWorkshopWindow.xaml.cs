@@ -32,10 +32,10 @@ public partial class SkinWorkshopWindow : Window
         public string Name { get; set; } = "";
         public int Frames { get; set; }
         /// <summary>
-        /// Frames2 holds the absolute paths of the state's frame files used by the preview, and
+        /// FramePaths holds the absolute paths of the state's frame files used by the preview, and
         /// Frames is their count for the label.
         /// </summary>
-        public List<string>? Frames2 { get; set; }
+        public List<string>? FramePaths { get; set; }
 
         public override string ToString() => Name + "  ·  " + Frames + " 帧";
     }
@@ -121,14 +121,14 @@ public partial class SkinWorkshopWindow : Window
         foreach (var s in SkinPackBuilder.StandardStates)
         {
             if (_draft.States.TryGetValue(s, out var files) && files.Count > 0)
-                StateList.Items.Add(new StateRow { Name = s, Frames = files.Count, Frames2 = files });
+                StateList.Items.Add(new StateRow { Name = s, Frames = files.Count, FramePaths = files });
         }
         foreach (var kv in _draft.States)
         {
             // Standard states were already handled above, including empty ones that were left out
             // on purpose.
             if (Array.IndexOf(SkinPackBuilder.StandardStates, kv.Key) >= 0) continue;
-            StateList.Items.Add(new StateRow { Name = kv.Key, Frames = kv.Value.Count, Frames2 = kv.Value });
+            StateList.Items.Add(new StateRow { Name = kv.Key, Frames = kv.Value.Count, FramePaths = kv.Value });
         }
 
         SummaryText.Text = _draft.States.Count == 0
@@ -161,12 +161,12 @@ public partial class SkinWorkshopWindow : Window
         _frameIndex = 0;
         PreviewImage.Source = null;
 
-        if (row == null || row.Frames2 == null || row.Frames2.Count == 0)
+        if (row == null || row.FramePaths == null || row.FramePaths.Count == 0)
         {
             PreviewHint.Visibility = Visibility.Visible;
             return;
         }
-        foreach (var f in row.Frames2)
+        foreach (var f in row.FramePaths)
         {
             try
             {
