@@ -233,10 +233,10 @@ namespace GuluPet.Pet
                        || Directory.Exists(Path.Combine(AppPaths.SkinsDir, finalId)))
                     finalId = baseId + "-" + (dup++);
 
-                string dest2 = Path.Combine(AppPaths.SkinsDir, finalId);
-                Directory.CreateDirectory(dest2);
+                string installDir = Path.Combine(AppPaths.SkinsDir, finalId);
+                Directory.CreateDirectory(installDir);
                 // The files are copied, not moved, because finally deletes tmp afterwards.
-                CopyDir(tmp, dest2);
+                CopyDir(tmp, installDir);
 
                 // 把净化版的 id 回写到导入目录（用户原包里可能带着别人的 id，避免和内置冲突）
                 try
@@ -244,14 +244,14 @@ namespace GuluPet.Pet
                     var pkg = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(
                         File.ReadAllText(jsonPath)) ?? new Dictionary<string, System.Text.Json.JsonElement>();
                     // 不能直接重新写整个结构体（要保留未知字段），简单粗暴做一次源文本替换
-                    string src = File.ReadAllText(Path.Combine(dest2, "skin.json"));
+                    string src = File.ReadAllText(Path.Combine(installDir, "skin.json"));
                     // Every quoted "id" key with a string value in the copied text is replaced
                     // with finalId, case-insensitively, so the manifest id matches the folder
                     // name. If this step fails, only a warning is logged and the lookup below
                     // decides the result.
                     src = System.Text.RegularExpressions.Regex.Replace(src, "\"id\"\\s*:\\s*\"[^\"]*\"",
                         "\"id\": \"" + finalId + "\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                    File.WriteAllText(Path.Combine(dest2, "skin.json"), src, System.Text.Encoding.UTF8);
+                    File.WriteAllText(Path.Combine(installDir, "skin.json"), src, System.Text.Encoding.UTF8);
                 }
                 catch (Exception e) { Log.Warn("回写形象包 id 失败: " + e.Message); }
 
@@ -261,7 +261,7 @@ namespace GuluPet.Pet
                 var loaded = SkinLibrary.Get(finalId);
                 if (loaded == null)
                 {
-                    try { Directory.Delete(dest2, true); } catch { }
+                    try { Directory.Delete(installDir, true); } catch { }
                     SkinLibrary.ReloadExternal();
                     result.Message = "导入后加载失败，请检查图片与清单"; return result;
                 }

@@ -188,7 +188,7 @@ public partial class SkinWorkshopWindow : Window
         PreviewImage.Source = _frames[0];
         PreviewStateText.Text = row.Name + " · " + _frames.Count + " 帧";
 
-        var fps = SkinPackBuilder.DefaultFps.TryGetValue(row.Name, out var f2) ? f2 : 10;
+        var fps = SkinPackBuilder.DefaultFps.TryGetValue(row.Name, out var stateFps) ? stateFps : 10;
         // The interval is 1000/fps with a floor of 40 ms: 10 fps gives 100 ms, 30 fps gives 33.3
         // and is raised to 40, and 0 fps is treated as 1 and gives 1000 ms.
         _preview.Interval = TimeSpan.FromMilliseconds(Math.Max(40, 1000.0 / Math.Max(1, fps)));
