@@ -499,8 +499,8 @@ namespace GuluPet
                 double anchorRatio = 1.0;
                 if (_skin != null && _skin.CanvasHeight > 0 && _skin.AnchorY > 0)
                     anchorRatio = Math.Max(0.5, Math.Min(1.0, _skin.AnchorY / (double)_skin.CanvasHeight));
-                double padBottomDip = Height - petHostH;
-                return (padBottomDip + petHostH * anchorRatio);
+                double aboveHostDip = Height - petHostH;
+                return (aboveHostDip + petHostH * anchorRatio);
             }
         }
 
@@ -963,10 +963,10 @@ namespace GuluPet
             PositionBubble();
 
             var fade = new System.Windows.Media.Animation.Storyboard();
-            var a1 = new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160));
-            System.Windows.Media.Animation.Storyboard.SetTarget(a1, BubbleHost);
-            System.Windows.Media.Animation.Storyboard.SetTargetProperty(a1, new PropertyPath("Opacity"));
-            fade.Children.Add(a1);
+            var fadeIn = new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160));
+            System.Windows.Media.Animation.Storyboard.SetTarget(fadeIn, BubbleHost);
+            System.Windows.Media.Animation.Storyboard.SetTargetProperty(fadeIn, new PropertyPath("Opacity"));
+            fade.Children.Add(fadeIn);
             fade.Begin();
 
             HideBubbleLater(token, durationMs);
@@ -1197,10 +1197,10 @@ namespace GuluPet
                     // px gap, so the anchor becomes 124.
                     double scale = _dpiScale <= 0 ? 1.0 : _dpiScale;
                     int hw = (int)Math.Round(Width * scale / 2.0);
-                    int snapDpi = (int)Math.Round(10.0 * scale);
-                    if (_anchorX - hw - scr.Monitor.Left <= snapDpi)
+                    int snapPx = (int)Math.Round(10.0 * scale);
+                    if (_anchorX - hw - scr.Monitor.Left <= snapPx)
                         _anchorX = scr.Monitor.Left + hw;
-                    else if (scr.Monitor.Right - (_anchorX + hw) <= snapDpi)
+                    else if (scr.Monitor.Right - (_anchorX + hw) <= snapPx)
                         _anchorX = scr.Monitor.Right - hw;
                 }
 
@@ -1217,8 +1217,8 @@ namespace GuluPet
                 }
                 else
                 {
-                    ScreenInfo s2 = WindowFx.GetScreenForPoint(_anchorX, _anchorY);
-                    if (_anchorY > s2.Monitor.Bottom - 2) _anchorY = s2.Monitor.Bottom - 2;
+                    ScreenInfo dropScr = WindowFx.GetScreenForPoint(_anchorX, _anchorY);
+                    if (_anchorY > dropScr.Monitor.Bottom - 2) _anchorY = dropScr.Monitor.Bottom - 2;
                     ApplyPosition();
                     PlayState("wake", true);
                 }
