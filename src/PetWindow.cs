@@ -367,8 +367,7 @@ namespace GuluPet
             _bubbleArea = needed;
             if (_skin != null)
             {
-                double host = PetHost.Height;
-                Height = host + _bubbleArea;
+                Height = PetHost.Height + _bubbleArea;
                 ApplyPosition();
             }
         }
@@ -383,8 +382,7 @@ namespace GuluPet
             _bubbleArea = BubbleAreaHeight;
             if (_skin != null)
             {
-                double host = PetHost.Height;
-                Height = host + _bubbleArea;
+                Height = PetHost.Height + _bubbleArea;
                 ApplyPosition();
             }
         }
@@ -396,8 +394,7 @@ namespace GuluPet
             double bh = BubbleHost.ActualHeight;
             if (bh <= 0)
             {
-                Size ds = BubbleHost.DesiredSize;
-                bh = ds.Height;
+                bh = BubbleHost.DesiredSize.Height;
             }
             if (bh <= 0) return;
 
