@@ -208,34 +208,34 @@ namespace GuluPet
         // ---------- 提醒 ----------
         private static void CheckAlarms()
         {
-            var monday = new DateTime(2026, 12, 1, 10, 0, 0); // 2026-12-01 是周二
+            var tuesday = new DateTime(2026, 12, 1, 10, 0, 0); // 2026-12-01 是周二
             // With the reference moment on a Tuesday at 10:00, days 3 and 5 are expected to give
             // the next day at 08:30, so Days uses the DayOfWeek numbering with Sunday as 0.
             var weekly = new Alarm { Kind = AlarmKind.Weekly, Enabled = true, Days = new List<int> { 3, 5 }, Hour = 8, Minute = 30 };
             // Tuesday 10:00 has no slot left that day, so the first match is Wednesday 08:30, one
             // day later.
-            var next = weekly.NextOccurrence(monday);
+            var next = weekly.NextOccurrence(tuesday);
             Assert("重复闹钟推算下次时刻", next.HasValue && next.Value == new DateTime(2026, 12, 2, 8, 30, 0));
 
             // A one-off alarm five minutes ahead must return exactly its own moment.
-            var once = new Alarm { Kind = AlarmKind.Once, Enabled = true, OnceAtLocal = monday.AddMinutes(5) };
-            Assert("单次闹钟推算下次时刻", once.NextOccurrence(monday) == monday.AddMinutes(5));
+            var once = new Alarm { Kind = AlarmKind.Once, Enabled = true, OnceAtLocal = tuesday.AddMinutes(5) };
+            Assert("单次闹钟推算下次时刻", once.NextOccurrence(tuesday) == tuesday.AddMinutes(5));
             // A one-off alarm five minutes in the past has no next occurrence and must give null.
-            var onceDue = new Alarm { Kind = AlarmKind.Once, Enabled = true, OnceAtLocal = monday.AddMinutes(-5) };
-            Assert("过期的单次闹钟不再触发", onceDue.NextOccurrence(monday) == null);
+            var onceDue = new Alarm { Kind = AlarmKind.Once, Enabled = true, OnceAtLocal = tuesday.AddMinutes(-5) };
+            Assert("过期的单次闹钟不再触发", onceDue.NextOccurrence(tuesday) == null);
 
             // The snooze moment, 10:05 on the same day, must win over the regular Wednesday 08:00
             // slot.
-            var snoozed = new Alarm { Kind = AlarmKind.Weekly, Enabled = true, Days = new List<int> { 3 }, Hour = 8, Minute = 0, SnoozeUntilLocal = monday.AddMinutes(5) };
-            Assert("贪睡优先于常规时刻", snoozed.NextOccurrence(monday) == monday.AddMinutes(5));
+            var snoozed = new Alarm { Kind = AlarmKind.Weekly, Enabled = true, Days = new List<int> { 3 }, Hour = 8, Minute = 0, SnoozeUntilLocal = tuesday.AddMinutes(5) };
+            Assert("贪睡优先于常规时刻", snoozed.NextOccurrence(tuesday) == tuesday.AddMinutes(5));
 
             // Enabled set to false must give null whatever the days and time say.
             var disabled = new Alarm { Kind = AlarmKind.Weekly, Enabled = false, Days = new List<int> { 2 }, Hour = 9, Minute = 0 };
-            Assert("停用的闹钟不参与推算", disabled.NextOccurrence(monday) == null);
+            Assert("停用的闹钟不参与推算", disabled.NextOccurrence(tuesday) == null);
 
             // Looks backward from Tuesday 10:00: the last Wednesday 08:30 was six days earlier and
             // the last Friday 08:30 four days earlier, so the Friday is expected.
-            var recent = Reminder.AlarmService.MostRecentOccurrence(weekly, monday);
+            var recent = Reminder.AlarmService.MostRecentOccurrence(weekly, tuesday);
             Assert("最近一次应响时刻（周二回看应为上周五）", recent.HasValue && recent.Value == new DateTime(2026, 11, 27, 8, 30, 0));
         }
 
@@ -894,16 +894,16 @@ namespace GuluPet
                 Assert("行为包：从 skin.json 解析", sk != null && sk.Behaviors.Count == 1 && sk.Behaviors[0].When == "hourly" && sk.Behaviors[0].EveryMinutes == 45);
 
                 // 条件系统：整点触发
-                DateTime nineFifty = new DateTime(2026, 12, 2, 10, 0, 30);
+                DateTime onTheHour = new DateTime(2026, 12, 2, 10, 0, 30);
                 // 10:00:30 counts as the top of the hour, while 10:20 does not.
-                Assert("行为包：hourly 在整点触发", BehaviorRule.Matches("hourly", 0, nineFifty));
+                Assert("行为包：hourly 在整点触发", BehaviorRule.Matches("hourly", 0, onTheHour));
                 Assert("行为包：hourly 非整点不触发", !BehaviorRule.Matches("hourly", 0, new DateTime(2026, 12, 2, 10, 20, 0)));
 
                 // 条件系统：idle_15m
-                Assert("行为包：idle_15m 需满 15 分钟", BehaviorRule.Matches("idle_15m", 15 * 60 + 1, nineFifty) && !BehaviorRule.Matches("idle_15m", 10 * 60, nineFifty));
+                Assert("行为包：idle_15m 需满 15 分钟", BehaviorRule.Matches("idle_15m", 15 * 60 + 1, onTheHour) && !BehaviorRule.Matches("idle_15m", 10 * 60, onTheHour));
 
                 // 未知条件不误触发（返回 false）
-                Assert("行为包：未知条件不触发", !BehaviorRule.Matches("magic", 99999, nineFifty));
+                Assert("行为包：未知条件不触发", !BehaviorRule.Matches("magic", 99999, onTheHour));
 
                 // 内置形象三份都带了行为
                 int withBeh = 0;
