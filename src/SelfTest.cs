@@ -629,12 +629,12 @@ namespace GuluPet
                 uint mod, key; string err;
                 // The parsed key must equal the virtual-key code WPF's KeyInterop gives for G.
                 bool parsed = Interop.HotKeyManager.TryParse("Ctrl+Alt+G", out mod, out key, out err);
-                bool ok2 = parsed && key == (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(System.Windows.Input.Key.G);
+                bool combo = parsed && key == (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(System.Windows.Input.Key.G);
                 // A lone function key must parse with no modifiers, so mod must be 0.
                 bool single = Interop.HotKeyManager.TryParse("F1", out mod, out key, out err) && mod == 0;
                 // An unknown key name must make TryParse return false.
                 bool bad = !Interop.HotKeyManager.TryParse("Ctrl+NoSuchKey", out mod, out key, out err);
-                Assert("快捷键解析：组合键/单键/非法键", ok2 && single && bad);
+                Assert("快捷键解析：组合键/单键/非法键", combo && single && bad);
             }
             catch (Exception ex) { Assert("快捷键解析", false); Line("    异常: " + ex.Message); }
         }
@@ -1018,11 +1018,11 @@ namespace GuluPet
                 // Lang is set to English before Apply, then back to Chinese before Restore.
                 App.Settings.Current.Lang = "en";
                 Core.I18n.Apply(panel);
-                bool en1 = tb.Text == "To-dos" && (btn.Content as string) == "Save alarm";
+                bool inEnglish = tb.Text == "To-dos" && (btn.Content as string) == "Save alarm";
                 App.Settings.Current.Lang = "zh";
                 Core.I18n.Restore(panel);
                 bool back = tb.Text == "待办" && (btn.Content as string) == "保存闹钟";
-                Assert("i18n：界面元素翻译成英文", en1);
+                Assert("i18n：界面元素翻译成英文", inEnglish);
                 Assert("i18n：切回中文能还原原文", back);
 
                 // 3) 贴图橙色边框（建一个贴图窗口查看边框后立即关掉）
@@ -1037,13 +1037,13 @@ namespace GuluPet
                     var pin = new GuluPet.UI.PinWindow(bmp, new Point(0, 0), 1.0);
                     var frame = pin.FindName("Frame") as System.Windows.Controls.Border;
                     // The frame needs a left border of at least 2 and must have hit testing off.
-                    bool border2 = frame != null && frame.BorderThickness.Left >= 2 && !frame.IsHitTestVisible;
+                    bool hasBorder = frame != null && frame.BorderThickness.Left >= 2 && !frame.IsHitTestVisible;
                     var col = frame != null ? frame.BorderBrush as System.Windows.Media.SolidColorBrush : null;
                     // 主题橙 #FF8A65
                     bool orange = col != null && col.Color == (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF8A65");
                     // The window is closed before the assertions so it does not stay open.
                     pin.Close();
-                    Assert("贴图：有橙色边框且不拦截鼠标", border2);
+                    Assert("贴图：有橙色边框且不拦截鼠标", hasBorder);
                     Assert("贴图：边框是主题橙色", orange);
                 }
                 catch (Exception ex) { Assert("贴图：橙色边框可用", false); Core.Log.Warn("贴图边框检查失败: " + ex.Message); }
