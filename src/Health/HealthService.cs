@@ -62,7 +62,7 @@ public class HealthService
             // Rounds the remaining time up to whole minutes and never goes below zero; with 30
             // minutes set and 1,750 seconds counted, ceil(50 / 60) gives 1. The setting is clamped
             // as in Tick.
-            return Math.Max(0, (int)Math.Ceiling((Math.Max(15, Math.Min(24 * 10, s.WaterMinutes)) * 60 - _waterSeconds) / 60.0));
+            return Math.Max(0, (int)Math.Ceiling((Math.Max(15, Math.Min(240, s.WaterMinutes)) * 60 - _waterSeconds) / 60.0));
         }
     }
 
@@ -90,7 +90,7 @@ public class HealthService
             _waterSeconds += dt;
             // The setting is clamped to 15..240 minutes, so 10 becomes 15 (a 900-second target)
             // and 300 becomes 240.
-            double target = Math.Max(15, Math.Min(24 * 10, s.WaterMinutes)) * 60;
+            double target = Math.Max(15, Math.Min(240, s.WaterMinutes)) * 60;
             if (_waterSeconds >= target)
             {
                 _waterSeconds = 0;
@@ -108,7 +108,7 @@ public class HealthService
         {
             _eyeSeconds += dt;
             // Eye interval is clamped to 5..120 minutes; 20 gives a 1,200-second target.
-            double target = Math.Max(5, Math.Min(20 * 6, s.EyeMinutes)) * 60;
+            double target = Math.Max(5, Math.Min(120, s.EyeMinutes)) * 60;
             if (_eyeSeconds >= target)
             {
                 _eyeSeconds = 0;
