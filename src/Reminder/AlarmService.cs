@@ -138,8 +138,8 @@ namespace GuluPet.Reminder
                     {
                         a.SnoozeUntilLocal = null;
                         a.SnoozeSetUtc = null;
-                        var snoozeMin = (now - due).TotalMinutes;
-                        if (snoozeMin <= GraceMinutes)
+                        var overdueMin = (now - due).TotalMinutes;
+                        if (overdueMin <= GraceMinutes)
                         {
                             a.SnoozeCount++;
                             a.LastFiredUtc = now.ToUniversalTime();
