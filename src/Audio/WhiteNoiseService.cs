@@ -104,10 +104,10 @@ namespace GuluPet.Audio
         public static byte[] BuildRainWav(double volume)
         {
             // 44100 × 4 = 176400 samples, the part actually written to the WAV.
-            int loops = SampleRate * LoopSeconds;          // 核心
+            int loopN = SampleRate * LoopSeconds;          // 核心
             // 44100 × 0.5 = 22050 extra samples, used only for the cross-fade.
             int fadeN = (int)(SampleRate * FadeSeconds);   // 交叉淡化 0.5s
-            int total = loops + fadeN;                     // 缓冲 4.5s
+            int total = loopN + fadeN;                     // 缓冲 4.5s
             var rough = new double[total];
 
             // 一阶低通噪音
@@ -125,7 +125,7 @@ namespace GuluPet.Audio
             // 包络调制
             for (int i = 0; i < total; ++i)
             {
-                double t = (double)i / loops;
+                double t = (double)i / loopN;
                 // Here t is 1.0 at sample 176400, where sin(6π) = 0. The envelope therefore
                 // returns to its starting value at the loop point.
                 rough[i] *= 0.86 + 0.14 * Math.Sin(t * 2.0 * Math.PI * 3);
@@ -139,20 +139,20 @@ namespace GuluPet.Audio
                 // directly continues sample 176399. The wrap from the end back to the start is
                 // therefore continuous, and by i = 22050 the original opening has fully faded back
                 // in.
-                rough[i] = rough[i] * a + rough[loops + i] * (1.0 - a);
+                rough[i] = rough[i] * a + rough[loopN + i] * (1.0 - a);
             }
 
             // 归一化
             double peak = 1e-4;
             // The peak is measured only over the samples that are kept. The 1e-4 floor prevents
             // division by zero.
-            for (int i = 0; i < loops; ++i) peak = Math.Max(peak, Math.Abs(rough[i]));
+            for (int i = 0; i < loopN; ++i) peak = Math.Max(peak, Math.Abs(rough[i]));
             // The loudest sample is scaled to volume × 32767; at volume 0.35 that is about 11468.
             double amp = volume * 32767.0 / peak;
 
             // 转 16 位 PCM 并写 WAV 头
-            var data = new byte[loops * 2];
-            for (int i = 0; i < loops; ++i)
+            var data = new byte[loopN * 2];
+            for (int i = 0; i < loopN; ++i)
             {
                 // The clamp keeps rounding from exceeding the 16-bit range. Each sample is then
                 // stored little-endian, low byte first.
