@@ -23,8 +23,7 @@ namespace GuluPet.Calendar
         public static List<IcsEvent> ParseFile(string path)
         {
             // The file is decoded as UTF-8, and Parse does all the work on the whole text.
-            var text = File.ReadAllText(path, Encoding.UTF8);
-            return Parse(text);
+            return Parse(File.ReadAllText(path, Encoding.UTF8));
         }
 
         public static List<IcsEvent> Parse(string text)

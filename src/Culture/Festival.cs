@@ -50,8 +50,7 @@ namespace GuluPet.Culture
 
         public static string TodayName(DateTime now)
         {
-            var e = Find(now);
-            return e?.Name;
+            return Find(now)?.Name;
         }
 
         /// <summary>

@@ -131,7 +131,7 @@ namespace GuluPet.Data
                         {
                             var pre = Path.Combine(AppPaths.BackupDir, "auto-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".gpbak");
                             Directory.CreateDirectory(AppPaths.BackupDir);
-                            var preBytes = BuildZip(root, true, out _); File.WriteAllBytes(pre, preBytes);
+                            File.WriteAllBytes(pre, BuildZip(root, true, out _));
                             Log.Info("导入前已自动备份当前数据: " + pre);
                         }
                     }

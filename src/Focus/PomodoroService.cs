@@ -189,8 +189,7 @@ namespace GuluPet.Focus
             get
             {
                 // Sorts a copy, so callers get a snapshot that later records do not change.
-                var list = _records.OrderByDescending(r => r.AtLocal).Take(MaxRecentRecords).ToList();
-                return list;
+                return _records.OrderByDescending(r => r.AtLocal).Take(MaxRecentRecords).ToList();
             }
         }
 

@@ -61,8 +61,7 @@ namespace GuluPet.Reminder
 
         public void Save()
         {
-            var file = new AlarmList { Items = _alarms };
-            Json.Save(AppPaths.AlarmsFile, file);
+            Json.Save(AppPaths.AlarmsFile, new AlarmList { Items = _alarms });
         }
 
         public void Start()
