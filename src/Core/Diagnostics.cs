@@ -133,14 +133,12 @@ namespace GuluPet.Core
             sb.AppendLine("显示器:");
             try
             {
-                int i = 1;
                 // Only the primary screen is listed here; the pet's own screen is added separately
                 // below.
                 foreach (var s in new[] { WindowFx.GetPrimaryScreen() })
                 {
                     sb.AppendLine("  主屏 " + s.Monitor.Left + "," + s.Monitor.Top + "  " + s.Monitor.Width + "x" + s.Monitor.Height
                         + "  工作区=" + s.Work.Width + "x" + s.Work.Height);
-                    i++;
                 }
                 // 宠物当前所在的屏，以及换算出来的缩放。
                 if (App.Pet != null)
