@@ -11,7 +11,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using GuluPet.Core;
-using WinMsg = GuluPet.Interop.NativeMethods;
 
 namespace GuluPet.Interop;
 
@@ -64,8 +63,8 @@ public class TrayIcon : IDisposable
             // that stays off screen; the tool-window style keeps it off the taskbar.
             var p = new HwndSourceParameters("GuluPet.TraySink")
             {
-                WindowStyle = unchecked((int)(WinMsg.WS_POPUP)), // 隐藏接收窗（非 children，避免 message-only 收不全回调）
-                ExtendedWindowStyle = (int)WinMsg.WS_EX_TOOLWINDOW,
+                WindowStyle = unchecked((int)(NativeMethods.WS_POPUP)), // 隐藏接收窗（非 children，避免 message-only 收不全回调）
+                ExtendedWindowStyle = (int)NativeMethods.WS_EX_TOOLWINDOW,
                 Width = 1,
                 Height = 1,
                 PositionX = -32000,
@@ -80,7 +79,7 @@ public class TrayIcon : IDisposable
 
             _hIcon = LoadAppIcon();
             var nid = BuildData();
-            _added = NativeMethods.Shell_NotifyIcon(WinMsg.NIM_ADD, ref nid);
+            _added = NativeMethods.Shell_NotifyIcon(NativeMethods.NIM_ADD, ref nid);
             Log.Info("托盘：hIcon=" + _hIcon.ToInt64() + " hwnd=" + _source.Handle.ToInt64() + " 添加结果=" + _added);
             if (!_added)
             {
@@ -130,7 +129,7 @@ public class TrayIcon : IDisposable
             Log.Warn("提取托盘图标失败: " + ex.Message);
         }
         // 兜底：系统默认应用程序图标
-        return NativeMethods.LoadIcon(nint.Zero, new nint(WinMsg.IDI_APPLICATION));
+        return NativeMethods.LoadIcon(nint.Zero, new nint(NativeMethods.IDI_APPLICATION));
     }
 
     /// <summary>
@@ -144,7 +143,7 @@ public class TrayIcon : IDisposable
             cbSize = Marshal.SizeOf(typeof(NOTIFYICONDATA)),
             hWnd = _source!.Handle,
             uID = IconId,
-            uFlags = WinMsg.NIF_MESSAGE | WinMsg.NIF_ICON | WinMsg.NIF_TIP,
+            uFlags = NativeMethods.NIF_MESSAGE | NativeMethods.NIF_ICON | NativeMethods.NIF_TIP,
             uCallbackMessage = CallbackMessage,
             hIcon = _hIcon,
             szTip = Truncate(_tooltip, 120)
@@ -167,7 +166,7 @@ public class TrayIcon : IDisposable
                 // attempts, which at a 5-second interval is about five minutes of retries.
                 if (_added || _source == null || ++_retryCount > 60) { t.Stop(); return; }
                 var nid = BuildData();
-                _added = NativeMethods.Shell_NotifyIcon(WinMsg.NIM_ADD, ref nid);
+                _added = NativeMethods.Shell_NotifyIcon(NativeMethods.NIM_ADD, ref nid);
                 if (_added)
                 {
                     Log.Info("托盘图标重试成功");
@@ -186,11 +185,11 @@ public class TrayIcon : IDisposable
         _tooltip = tip ?? "";
         if (!_added || _source == null) { return; }
         var nid = BuildData();
-        NativeMethods.Shell_NotifyIcon(WinMsg.NIM_MODIFY, ref nid);
+        NativeMethods.Shell_NotifyIcon(NativeMethods.NIM_MODIFY, ref nid);
     }
 
     /// <summary>弹出气泡通知（用于后台任务完成等提示）。</summary>
-    public void ShowBalloon(string? title, string? body, uint flags = WinMsg.NIIF_INFO)
+    public void ShowBalloon(string? title, string? body, uint flags = NativeMethods.NIIF_INFO)
     {
         try
         {
@@ -198,13 +197,13 @@ public class TrayIcon : IDisposable
             var nid = BuildData();
             // Only NIF_INFO is set, so this modify call changes just the balloon and does not
             // resend the icon, tip or callback.
-            nid.uFlags = WinMsg.NIF_INFO;
+            nid.uFlags = NativeMethods.NIF_INFO;
             // Title and body are cut to 60 and 250 characters to fit the balloon fields; a null
             // title falls back to the app name.
             nid.szInfoTitle = Truncate(title ?? "咕噜桌宠", 60);
             nid.szInfo = Truncate(body ?? "", 250);
             nid.dwInfoFlags = flags;
-            NativeMethods.Shell_NotifyIcon(WinMsg.NIM_MODIFY, ref nid);
+            NativeMethods.Shell_NotifyIcon(NativeMethods.NIM_MODIFY, ref nid);
         }
         catch (Exception ex) { Log.Warn("弹出通知失败: " + ex.Message); }
     }
@@ -216,9 +215,9 @@ public class TrayIcon : IDisposable
             // The shell passes the mouse message in lParam; right-button-up and context-menu both
             // map to RightClick.
             int evt = lParam.ToInt32();
-            if (evt == WinMsg.WM_LBUTTONUP) { LeftClick?.Invoke(); handled = true; }
-            else if (evt == WinMsg.WM_LBUTTONDBLCLK) { DoubleClick?.Invoke(); handled = true; }
-            else if (evt == WinMsg.WM_RBUTTONUP || evt == WinMsg.WM_CONTEXTMENU) { RightClick?.Invoke(); handled = true; }
+            if (evt == NativeMethods.WM_LBUTTONUP) { LeftClick?.Invoke(); handled = true; }
+            else if (evt == NativeMethods.WM_LBUTTONDBLCLK) { DoubleClick?.Invoke(); handled = true; }
+            else if (evt == NativeMethods.WM_RBUTTONUP || evt == NativeMethods.WM_CONTEXTMENU) { RightClick?.Invoke(); handled = true; }
             // Callback messages always return zero, whether or not they matched, and never reach
             // the TaskbarCreated check.
             return nint.Zero;
@@ -229,7 +228,7 @@ public class TrayIcon : IDisposable
             var nid = BuildData();
             // Uses NIM_ADD rather than modify because the restarted shell has no record of the
             // icon; _added is updated so later tooltip and delete calls follow the real state.
-            _added = NativeMethods.Shell_NotifyIcon(WinMsg.NIM_ADD, ref nid);
+            _added = NativeMethods.Shell_NotifyIcon(NativeMethods.NIM_ADD, ref nid);
             Log.Info("资源管理器重启，托盘图标已恢复");
             handled = true;
         }
@@ -257,7 +256,7 @@ public class TrayIcon : IDisposable
             if (_added)
             {
                 var nid = BuildData();
-                NativeMethods.Shell_NotifyIcon(WinMsg.NIM_DELETE, ref nid);
+                NativeMethods.Shell_NotifyIcon(NativeMethods.NIM_DELETE, ref nid);
                 _added = false;
             }
             if (_source != null)

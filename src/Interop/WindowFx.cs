@@ -13,7 +13,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Interop;
 using GuluPet.Core;
-using WinMsg = GuluPet.Interop.NativeMethods;
 
 namespace GuluPet.Interop;
 
@@ -37,7 +36,7 @@ public static class WindowFx
         // Reads the current extended style and writes only when the tool-window bit is missing, so
         // repeated calls change nothing.
         long ex = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE).ToInt64();
-        long add = WinMsg.WS_EX_TOOLWINDOW;
+        long add = NativeMethods.WS_EX_TOOLWINDOW;
         if ((ex & add) != add)
         {
             NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE, new nint(ex | add));
@@ -53,11 +52,11 @@ public static class WindowFx
         // Enabling adds both transparent and layered; disabling removes only transparent and
         // leaves layered in place.
         long val = enabled
-            ? (ex | WinMsg.WS_EX_TRANSPARENT | WinMsg.WS_EX_LAYERED)
-            : (ex & ~WinMsg.WS_EX_TRANSPARENT);
+            ? (ex | NativeMethods.WS_EX_TRANSPARENT | NativeMethods.WS_EX_LAYERED)
+            : (ex & ~NativeMethods.WS_EX_TRANSPARENT);
         // Tool-window is forced in both cases, so toggling never puts the window back on the
         // taskbar or in Alt+Tab.
-        val |= WinMsg.WS_EX_TOOLWINDOW;
+        val |= NativeMethods.WS_EX_TOOLWINDOW;
         if (val != ex)
         {
             NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE, new nint(val));
@@ -72,7 +71,7 @@ public static class WindowFx
         // no-activate leaves focus where it is.
         NativeMethods.SetWindowPos(hwnd,
             topmost ? NativeMethods.HWND_TOPMOST : NativeMethods.HWND_NOTOPMOST,
-            0, 0, 0, 0, WinMsg.SWP_NOMOVE | WinMsg.SWP_NOSIZE | WinMsg.SWP_NOACTIVATE);
+            0, 0, 0, 0, NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOACTIVATE);
     }
 
     public static void BringToFront(Window w)
@@ -82,7 +81,7 @@ public static class WindowFx
         // Unlike SetTopmost, this also shows the window and does not pass no-activate; the window
         // always ends up topmost.
         NativeMethods.SetWindowPos(hwnd, NativeMethods.HWND_TOPMOST, 0, 0, 0, 0,
-            WinMsg.SWP_NOMOVE | WinMsg.SWP_NOSIZE | WinMsg.SWP_SHOWWINDOW);
+            NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE | NativeMethods.SWP_SHOWWINDOW);
     }
 
     /// <summary>强制把窗口带到前台（用于启动提示，盖过游戏等全屏/独占窗口）。
@@ -120,7 +119,7 @@ public static class WindowFx
         // Zero size with no-size keeps the current size; the coordinates are physical pixels, not
         // WPF device-independent units.
         NativeMethods.SetWindowPos(hwnd, nint.Zero, xPx, yPx, 0, 0,
-            WinMsg.SWP_NOSIZE | WinMsg.SWP_NOZORDER | WinMsg.SWP_NOACTIVATE);
+            NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
     }
 
     /// <summary>以物理像素移动并设置窗口大小。</summary>
@@ -129,7 +128,7 @@ public static class WindowFx
         var hwnd = Handle(w);
         if (hwnd == nint.Zero) { return; }
         NativeMethods.SetWindowPos(hwnd, nint.Zero, xPx, yPx, wPx, hPx,
-            WinMsg.SWP_NOZORDER | WinMsg.SWP_NOACTIVATE);
+            NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
     }
 
     /// <summary>计算虚拟桌面的<b>物理像素</b>包围盒（临时切到 Per-Monitor V2 上下文枚举显示器）。</summary>
@@ -233,14 +232,14 @@ public static class WindowFx
     public static ScreenInfo GetScreenForWindow(nint hwnd)
     {
         // Nearest-monitor mode means even a window lying off every screen still maps to a monitor.
-        var mon = NativeMethods.MonitorFromWindow(hwnd, WinMsg.MONITOR_DEFAULTTONEAREST);
+        var mon = NativeMethods.MonitorFromWindow(hwnd, NativeMethods.MONITOR_DEFAULTTONEAREST);
         return FromMonitor(mon, hwnd);
     }
 
     /// <summary>某物理像素点所在显示器（未命中则取最近的显示器）。</summary>
     public static ScreenInfo GetScreenForPoint(int xPx, int yPx)
     {
-        var mon = NativeMethods.MonitorFromPoint(new POINT(xPx, yPx), WinMsg.MONITOR_DEFAULTTONEAREST);
+        var mon = NativeMethods.MonitorFromPoint(new POINT(xPx, yPx), NativeMethods.MONITOR_DEFAULTTONEAREST);
         return FromMonitor(mon, nint.Zero);
     }
 
@@ -249,7 +248,7 @@ public static class WindowFx
     {
         // Point 0,0 lies on the primary monitor, and default-to-primary covers the case where it
         // does not.
-        var mon = NativeMethods.MonitorFromPoint(new POINT(0, 0), WinMsg.MONITOR_DEFAULTTOPRIMARY);
+        var mon = NativeMethods.MonitorFromPoint(new POINT(0, 0), NativeMethods.MONITOR_DEFAULTTOPRIMARY);
         return FromMonitor(mon, nint.Zero);
     }
 
