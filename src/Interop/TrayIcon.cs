@@ -63,8 +63,8 @@ public class TrayIcon : IDisposable
             // that stays off screen; the tool-window style keeps it off the taskbar.
             var p = new HwndSourceParameters("GuluPet.TraySink")
             {
-                WindowStyle = unchecked((int)(NativeMethods.WS_POPUP)), // 隐藏接收窗（非 children，避免 message-only 收不全回调）
-                ExtendedWindowStyle = (int)NativeMethods.WS_EX_TOOLWINDOW,
+                WindowStyle = NativeMethods.WS_POPUP, // 隐藏接收窗（非 children，避免 message-only 收不全回调）
+                ExtendedWindowStyle = NativeMethods.WS_EX_TOOLWINDOW,
                 Width = 1,
                 Height = 1,
                 PositionX = -32000,
