@@ -88,8 +88,8 @@ namespace GuluPet.Interop
                 {
                     Width = 0, Height = 0,
                     PositionX = -32000, PositionY = -32000,
-                    WindowStyle = unchecked((int)( 0x80000000u /* WS_POPUP */ )),
-                    ExtendedWindowStyle = 0x00000080 /* WS_EX_TOOLWINDOW */ | 0x08000000 /* WS_EX_NOACTIVATE */
+                    WindowStyle = NativeMethods.WS_POPUP,
+                    ExtendedWindowStyle = NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE
                 };
                 _source = new HwndSource(p);
                 _source.AddHook(WndProc);

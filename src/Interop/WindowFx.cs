@@ -338,7 +338,7 @@ public static class WindowFx
         {
             hwndOwner = owner == null ? nint.Zero : Handle(owner),
             lpszTitle = title ?? "选择文件夹",
-            ulFlags = 0x0041 // BIF_RETURNONLYFSDIRS | BIF_NEWDIALOGSTYLE
+            ulFlags = NativeMethods.BIF_RETURNONLYFSDIRS | NativeMethods.BIF_NEWDIALOGSTYLE
         };
         // A zero item list means the dialog was cancelled; otherwise the list is freed in finally,
         // whether or not a path could be read.
