@@ -24,8 +24,7 @@ public static class WindowFx
     /// </summary>
     public static nint Handle(Window w)
     {
-        var helper = new WindowInteropHelper(w);
-        return helper.Handle;
+        return new WindowInteropHelper(w).Handle;
     }
 
     /// <summary>仅添加工具窗口样式。</summary>
