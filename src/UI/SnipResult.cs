@@ -2,11 +2,7 @@
  * Carries what the snip window hands back: the captured image, its screen rectangle and the chosen
  * action.
  */
-using System;
-using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
 
 namespace GuluPet.UI;
 
