@@ -248,9 +248,9 @@ namespace GuluPet
                 var checkPath = ArgValue(e.Args, "--check-skin");
                 if (!string.IsNullOrEmpty(checkPath))
                 {
-                    var ir2 = SkinPacks.Validate(checkPath);
-                    Console.WriteLine((ir2.Ok ? "OK " : "FAIL ") + ir2.Message);
-                    Shutdown(ir2.Ok ? 0 : 2);
+                    var check = SkinPacks.Validate(checkPath);
+                    Console.WriteLine((check.Ok ? "OK " : "FAIL ") + check.Message);
+                    Shutdown(check.Ok ? 0 : 2);
                     return;
                 }
                 // 导出一份诊断摘要，打印文件路径后退出。
