@@ -112,7 +112,7 @@ namespace GuluPet
 
             try
             {
-                // B3：自测用临时桌面，通过内部字段覆盖，不碰环境变量。
+                // 自测用临时桌面，通过内部字段覆盖，不碰环境变量。
                 var organizeSource = ArgValue(e.Args, "--organize-source");
                 if (!string.IsNullOrEmpty(organizeSource) && Directory.Exists(organizeSource))
                 {
@@ -262,7 +262,7 @@ namespace GuluPet
                     return;
                 }
 
-                // B2 截图留存：命令行自验 PNG 与 GIF 编码，抓几帧写出文件再退出。
+                // 截图留存：命令行自验 PNG 与 GIF 编码，抓几帧写出文件再退出。
                 if (HasArg(e.Args, "--capture-demo"))
                 {
                     int code = RunCaptureDemo();
@@ -270,7 +270,7 @@ namespace GuluPet
                     return;
                 }
 
-                // B4 截长图自验：把合成长页逐屏喂给拼接器，检查拼出来的高度与终止判断。
+                // 截长图自验：把合成长页逐屏喂给拼接器，检查拼出来的高度与终止判断。
                 if (HasArg(e.Args, "--scroll-demo"))
                 {
                     int code = RunScrollDemo();
@@ -278,7 +278,7 @@ namespace GuluPet
                     return;
                 }
 
-                // B4 真实数据自验：--stitch-test 图1 图2
+                // 真实数据自验：--stitch-test 图1 图2
                 if (HasArg(e.Args, "--stitch-test"))
                 {
                     int code = RunStitchTest(e.Args);
@@ -433,7 +433,7 @@ namespace GuluPet
             }
         }
 
-        // B2 自验：抓相邻几帧（中间留屏幕变化余地）→ 静态 PNG + 动态 GIF，打印路径与大小。
+        // 自验：抓相邻几帧（中间留屏幕变化余地）→ 静态 PNG + 动态 GIF，打印路径与大小。
         private static int RunCaptureDemo()
         {
             try
