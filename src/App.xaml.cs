@@ -731,12 +731,12 @@ namespace GuluPet
                 {
                     string reason;
                     int added = Stash.AddFiles(files, out reason);
-                    return new { Ok = added, Error = reason };
+                    return new { Added = added, Error = reason };
                 });
-                if (result.Ok > 0)
+                if (result.Added > 0)
                 {
-                    PetState.CountStash(result.Ok);
-                    Brain.NotifyStash(result.Ok == 1 ? "我先帮你收着。" : "接住啦，一共 " + result.Ok + " 个文件。");
+                    PetState.CountStash(result.Added);
+                    Brain.NotifyStash(result.Added == 1 ? "我先帮你收着。" : "接住啦，一共 " + result.Added + " 个文件。");
                     UpdateTrayTooltip();
                 }
                 else
