@@ -163,14 +163,14 @@ namespace GuluPet.Capture
             // truncated it.
             if (!_hasPrev)
             {
-                int added0 = AppendRows(frame, 0, _height);
+                int added = AppendRows(frame, 0, _height);
                 Buffer.BlockCopy(_curSmall, 0, _prevSmall, 0, _curSmall.Length);
                 _hasPrev = true;
                 return new ScrollMatch
                 {
                     Matched = true,
-                    NewRows = added0,
-                    ReachedEnd = added0 < _height || _capReached,
+                    NewRows = added,
+                    ReachedEnd = added < _height || _capReached,
                 };
             }
 
