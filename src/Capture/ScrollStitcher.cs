@@ -181,11 +181,11 @@ namespace GuluPet.Capture
 
             // 匹配成立：分数过线、位移足够，且在静止分也过线时须高出静止分 StillMargin。
             double stillNcc = StillNcc();
-            bool leftMatched = bestNcc >= NccMatchThreshold && dy >= MinNewRows
-                               && (stillNcc < NccMatchThreshold || bestNcc > stillNcc + StillMargin);
+            bool matched = bestNcc >= NccMatchThreshold && dy >= MinNewRows
+                           && (stillNcc < NccMatchThreshold || bestNcc > stillNcc + StillMargin);
 
             // 整块匹配失败 → 只搜索下半带再试一次。
-            if (!leftMatched)
+            if (!matched)
             {
                 double lowerNcc;
                 int lowerDy = FindOffsetLowerBand(_prevSmall, _curSmall, out lowerNcc);
@@ -194,11 +194,11 @@ namespace GuluPet.Capture
                     Log.Info("长图：整块匹配失败，下半带命中 dy=" + lowerDy + " ncc=" + lowerNcc.ToString("0.000"));
                     dy = lowerDy;
                     bestNcc = lowerNcc;
-                    leftMatched = true;
+                    matched = true;
                 }
             }
 
-            if (leftMatched)
+            if (matched)
             {
                 // The new content is the bottom dy rows. With height 400 and dy 300, rows 100..399
                 // are added after the existing image.
