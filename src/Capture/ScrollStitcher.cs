@@ -328,13 +328,13 @@ namespace GuluPet.Capture
             int bH = _height;
             // 只用下半带做比对
             int bandTop = (int)(bH * 0.45);
-            int bandBottom = bH - bandTop;
-            if (bandBottom > (int)(bH * 0.45)) bandBottom = (int)(bH * 0.45);
+            int bandRows = bH - bandTop;
+            if (bandRows > (int)(bH * 0.45)) bandRows = (int)(bH * 0.45);
             // Frames shorter than 27 rows give a band under 12 rows, so the search is abandoned.
-            if (bandBottom < MinBandRows) return 0;
+            if (bandRows < MinBandRows) return 0;
             // With height 400, the band starts at row 180 and spans 180 rows. So maxDy = 400 - 180
             // - 180 = 40, which keeps reference rows 180+dy..359+dy inside the frame.
-            int maxDy = bH - bandTop - bandBottom;
+            int maxDy = bH - bandTop - bandRows;
             if (maxDy < MinNewRows) return 0;
 
             int center = 0;
@@ -343,14 +343,14 @@ namespace GuluPet.Capture
             // The fine pass then retests center±3 on every row, still skipping alternate columns.
             for (int dy = MinNewRows; dy <= maxDy; dy += CoarseStep + 1)
             {
-                double ncc = Ncc(anchor, dy + bandTop, target, bandTop, bandBottom, CoarseRowStride, CoarseColStride);
+                double ncc = Ncc(anchor, dy + bandTop, target, bandTop, bandRows, CoarseRowStride, CoarseColStride);
                 if (ncc > centerNcc) { centerNcc = ncc; center = dy; }
             }
             int fromCenter = Math.Max(MinNewRows, center - 3);
             int toCenter = Math.Min(maxDy, center + 3);
             for (int dy = fromCenter; dy <= toCenter; dy++)
             {
-                double ncc = Ncc(anchor, dy + bandTop, target, bandTop, bandBottom, 1, CoarseColStride);
+                double ncc = Ncc(anchor, dy + bandTop, target, bandTop, bandRows, 1, CoarseColStride);
                 if (ncc > centerNcc) { centerNcc = ncc; center = dy; }
             }
             bestNcc = centerNcc;
@@ -377,11 +377,11 @@ namespace GuluPet.Capture
             for (int dy = 1; dy <= maxDy; dy += CoarseStep)
             {
                 int overlap = bH - dy;
-                int bandTop = overlap / 2;
-                if (bandTop > CoarseBandRows) bandTop = CoarseBandRows;
-                if (bandTop < MinBandRows) continue;
+                int bandRows = overlap / 2;
+                if (bandRows > CoarseBandRows) bandRows = CoarseBandRows;
+                if (bandRows < MinBandRows) continue;
                 int offset = overlap / 4;
-                double ncc = Ncc(anchor, dy + offset, target, offset, bandTop, CoarseRowStride, CoarseColStride);
+                double ncc = Ncc(anchor, dy + offset, target, offset, bandRows, CoarseRowStride, CoarseColStride);
                 // Tracks the best and the runner-up coarse offsets; the runner-up is kept for a
                 // second fine search.
                 if (ncc > bestCoarseNcc)
@@ -423,10 +423,10 @@ namespace GuluPet.Capture
             for (int dy = from; dy <= to; dy++)
             {
                 int overlap = bH - dy;
-                int bandTop = overlap / 2;
-                if (bandTop < MinBandRows) continue; // 精搜：带行太少(<12 行)不可靠
+                int bandRows = overlap / 2;
+                if (bandRows < MinBandRows) continue; // 精搜：带行太少(<12 行)不可靠
                 int offset = overlap / 4;
-                double ncc = Ncc(anchor, dy + offset, target, offset, bandTop, 1, 1);
+                double ncc = Ncc(anchor, dy + offset, target, offset, bandRows, 1, 1);
                 if (ncc > bestNcc) { bestNcc = ncc; bestDy = dy; }
             }
         }
