@@ -559,7 +559,7 @@ namespace GuluPet.Capture
                 int frameH = 400;
                 byte[] page = BuildSyntheticPage(pageW, pageH);
 
-                byte[] out1;
+                byte[] stitched;
                 int outW;
                 int outH;
                 int matches = 0;
@@ -580,7 +580,7 @@ namespace GuluPet.Capture
                         }
                         matches++;
                     }
-                    out1 = st.Finish(out outW, out outH);
+                    stitched = st.Finish(out outW, out outH);
                 }
                 if (outW != frameW)
                 {
@@ -604,9 +604,9 @@ namespace GuluPet.Capture
                     for (int c = 0; c < frameW; c++)
                     {
                         int idx = (r * frameW + c) * 4;
-                        diff += Math.Abs(out1[idx] - page[idx]);
-                        diff += Math.Abs(out1[idx + 1] - page[idx + 1]);
-                        diff += Math.Abs(out1[idx + 2] - page[idx + 2]);
+                        diff += Math.Abs(stitched[idx] - page[idx]);
+                        diff += Math.Abs(stitched[idx + 1] - page[idx + 1]);
+                        diff += Math.Abs(stitched[idx + 2] - page[idx + 2]);
                         cnt += 3;
                     }
                 }
