@@ -983,7 +983,7 @@ namespace GuluPet.UI
                         // Clips the block to the region right side.
                         int bw = Math.Min(block, w - bx);
                         // Sums per channel in long so a large block cannot overflow.
-                        long sb = 0, sgi = 0, sr = 0, sa = 0;
+                        long sb = 0, sg = 0, sr = 0, sa = 0;
                         int n = 0;
                         for (int yy = 0; yy < bh; yy++)
                         {
@@ -992,7 +992,7 @@ namespace GuluPet.UI
                             for (int xx = 0; xx < bw; xx++)
                             {
                                 sb += px[row];
-                                sgi += px[row + 1];
+                                sg += px[row + 1];
                                 sr += px[row + 2];
                                 sa += px[row + 3];
                                 n++;
@@ -1001,17 +1001,17 @@ namespace GuluPet.UI
                         }
                         // Integer division truncates each average; n is at least 1 since every
                         // block has a positive size.
-                        byte ab = (byte)(sa / n), ar = (byte)(sr / n), ag = (byte)(sgi / n), ae = (byte)(sb / n);
+                        byte aa = (byte)(sa / n), ar = (byte)(sr / n), ag = (byte)(sg / n), ab = (byte)(sb / n);
                         // Fills the whole block in the output with its average colour.
                         for (int yy = 0; yy < bh; yy++)
                         {
                             int row = (by + yy) * stride + bx * 4;
                             for (int xx = 0; xx < bw; xx++)
                             {
-                                outp[row] = ae;
+                                outp[row] = ab;
                                 outp[row + 1] = ag;
                                 outp[row + 2] = ar;
-                                outp[row + 3] = ab;
+                                outp[row + 3] = aa;
                                 row += 4;
                             }
                         }
