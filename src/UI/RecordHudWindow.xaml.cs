@@ -84,7 +84,7 @@ namespace GuluPet.UI
                 if (w <= 0 || h <= 0)
                 {
                     double scale = 1.0;
-                    try { DpiScale des = VisualTreeHelper.GetDpi(this); if (des.DpiScaleX > 0) scale = des.DpiScaleX; } catch { }
+                    try { DpiScale dpi = VisualTreeHelper.GetDpi(this); if (dpi.DpiScaleX > 0) scale = dpi.DpiScaleX; } catch { }
                     w = (int)((ActualWidth > 0 ? ActualWidth : 270) * scale);
                     h = (int)((ActualHeight > 0 ? ActualHeight : 90) * scale);
                 }
