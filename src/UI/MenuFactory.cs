@@ -115,8 +115,8 @@ public static class MenuFactory
         menu.Items.Add(Item(I18n.T("menu.chat"), Geo("IcoHeart"), () => { App.ShowPetQuietly(); App.OpenPanel("chat"); }, null));
         menu.Items.Add(Item("桌面整理…", null, () => App.RunOrganize(false), null));
         menu.Items.Add(new Separator());
-        var workMode2 = App.Settings.Current.WorkMode;
-        menu.Items.Add(Item((workMode2 ? "✓  " : "     ") + I18n.T("menu.workmode"), null, () => App.ToggleWorkMode(), null));
+        var workMode = App.Settings.Current.WorkMode;
+        menu.Items.Add(Item((workMode ? "✓  " : "     ") + I18n.T("menu.workmode"), null, () => App.ToggleWorkMode(), null));
         menu.Items.Add(Item(I18n.T("menu.clickthrough_off"), null, () =>
         {
             if (App.Settings.Current.ClickThrough)
