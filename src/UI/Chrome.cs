@@ -49,9 +49,9 @@ public static class Chrome
             var hwnd = new WindowInteropHelper(w).Handle;
             if (hwnd == IntPtr.Zero) return;
             // Read-modify-write, so every other extended style bit already on the window is kept.
-            long ex = NativeMethods.GetWindowLongPtr(hwnd, -20).ToInt64(); // GWL_EXSTYLE
-            ex |= 0x80; // WS_EX_TOOLWINDOW：从显示切换等窗口中移除
-            NativeMethods.SetWindowLongPtr(hwnd, -20, new IntPtr(ex));
+            long ex = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE).ToInt64();
+            ex |= NativeMethods.WS_EX_TOOLWINDOW; // 从显示切换等窗口中移除
+            NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE, new IntPtr(ex));
         }
         catch { /* ignore */ }
     }
