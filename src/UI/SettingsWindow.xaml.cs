@@ -490,13 +490,13 @@ namespace GuluPet.UI
         // ---------- 目录 ----------
         private void BrowseTidy_Click(object sender, RoutedEventArgs e)
         {
-            var dir = WindowFxPicker();
+            var dir = PickTidyRoot();
             if (dir == null) return;
             TidyRootBox.Text = dir;
             CommitTexts();
         }
 
-        private string WindowFxPicker()
+        private string PickTidyRoot()
         {
             return WindowFx.PickFolder(this, "选择桌面整理的目标目录");
         }
