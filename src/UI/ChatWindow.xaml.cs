@@ -148,8 +148,8 @@ namespace GuluPet.UI
             finally { _pending = null; }
 
             _rows.Remove(thinking);
-            var gm = new ChatMessage { Role = "assistant", Text = reply.Full, AtLocal = DateTime.Now };
-            _rows.Add(MakeRow(gm));
+            var replyMsg = new ChatMessage { Role = "assistant", Text = reply.Full, AtLocal = DateTime.Now };
+            _rows.Add(MakeRow(replyMsg));
             BackendText.Text = _chat.BackendLabel;
             ScrollToEnd();
             // The short form is shown by the pet for 4200 ms, only when the pet exists and the
