@@ -9,7 +9,7 @@ namespace GuluPet.Capture
 {
     /// <summary>
     /// GDI 屏幕抓取。
-    /// 关键修复：抓取前把线程 DPI 感知临时切到 Per-Monitor v2，
+    /// 抓取前把线程 DPI 感知临时切到 Per-Monitor v2，
     ///   这样 GetSystemMetrics / 虚拟桌面坐标返回的都是「物理像素」，
     ///   截图不会在 125%/150% 缩放下被裁掉一部分。
     /// </summary>
